@@ -1,0 +1,24 @@
+/*
+ * Keeps data in memory on a copy of the given DataSet's schema, and on each commit merges the
+ * pending changes back into that DataSet.
+ */
+using System.Data; 
+using System.Data.Common; 
+using DevExpress.Xpo.DB;
+
+namespace DevExpress.Xpo.DB.Helpers {
+	public class OfflineDataStore : InMemoryDataStore {
+		public readonly DataSet OfflineData;
+		public OfflineDataStore(DataSet offlineData) : base(offlineData.Clone(), AutoCreateOption.None) {
+			Data.AcceptChanges();
+			this.OfflineData = offlineData;
+		}
+		protected override void DoCommit() {
+			DataSet changes = Data.GetChanges();
+			// Keeps existing pending changes in the target, and fails on any table or column the
+			// target lacks.
+			OfflineData.Merge(changes, true, MissingSchemaAction.Error);
+			base.DoCommit();
+		}
+	}
+}
