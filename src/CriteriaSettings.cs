@@ -32,7 +32,7 @@ namespace DevExpress.Xpo {
 		Default,
 		OnlyDeclaredAsPersistent
 	}
-    public enum SortDirection {
+    public enum SortingDirection {
         /// <summary>
         /// As the first member, None is the zero default.
         /// </summary>

@@ -357,6 +357,7 @@ namespace DevExpress.Xpo.Exceptions {
 		public ObjectCacheException(object id, object theObject, Exception innerException) : base(Res.GetString("Session_CannotAddObjectToObjectCache", (theObject.GetType().Name), id, (innerException != null ? innerException.Message : string.Empty)), innerException) {
 			obj = theObject;
 		}
+		public ObjectCacheException(object id, object theObject) : this(id, theObject, null) {}
 		object obj;
 		public object Object { get { return obj; } }
 	}
@@ -404,5 +405,13 @@ namespace DevExpress.Xpo.Exceptions {
 		/// base state is serialized.
 		/// </summary>
 		public SameTableNameException(DevExpress.Xpo.Metadata.XPClassInfo firstClass, DevExpress.Xpo.Metadata.XPClassInfo secondClass) : base(Res.GetString("Metadata_SameTableName", firstClass.FullName, secondClass.FullName)) {}
+	}
+	/// <summary>
+	/// The common base of the errors that carry a message given by the code that throws them.
+	/// </summary>
+	[Serializable]
+	public class DXCustomException : Exception {
+		protected DXCustomException(SerializationInfo info, StreamingContext context) : base(info, context) {}
+		public DXCustomException(string message) : base(message) {}
 	}
 }

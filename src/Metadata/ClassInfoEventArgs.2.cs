@@ -4,7 +4,7 @@
  */
 using System;
 namespace DevExpress.Xpo.Metadata {
-	public class ClassInfoEventArgs : EventArgs {
+	public partial class ClassInfoEventArgs : EventArgs {
 		public ClassInfoEventArgs(XPClassInfo ownerClassInfo) {
 			this.ownerClassInfo = ownerClassInfo;
 		}

@@ -2,12 +2,8 @@ using System;
 
 namespace DevExpress.Xpo.Metadata {
 	#region XPClassInfoEventArgs
-	public class ClassInfoEventArgs : EventArgs {
-		private XPClassInfo ci;
-		public XPClassInfo ClassInfo { get { return ci; } }
-		public ClassInfoEventArgs(XPClassInfo classInfo) {
-			ci=classInfo;
-		}
+	public partial class ClassInfoEventArgs : EventArgs {
+		public XPClassInfo ClassInfo { get { return ownerClassInfo; } }
 	}
 	#endregion
 }

@@ -1,0 +1,8 @@
+using System;
+
+namespace DevExpress.Data.Filtering.Exceptions {
+	public class InvalidPropertyPathException : Exception {
+		public InvalidPropertyPathException(string message) : base(message) {
+		}
+	}
+}

@@ -1,0 +1,5 @@
+/*
+ * The namespace of the data helpers, which Helpers/Purger.cs imports.
+ */
+namespace DevExpress.Data.Helpers {
+}
