@@ -116,7 +116,10 @@ namespace DevExpress.Xpo {
 			foreach(object theObject in deleted) {
 				foreach(XPMemberInfo member in GetReferencesTo(theObject)) {
 					MemberInfoCollection properties = new MemberInfoCollection(member);
-					foreach(UpdateStatement update in UpdateQueryGenerator.GenerateUpdate(member.Owner, properties, new BinaryOperator(member.Name, theObject))) {
+					CriteriaOperator criteria = new BinaryOperator(member.Name, theObject);
+					if(member.Owner.IsGCRecordObject)
+						criteria = CriteriaOperator.And(criteria, new NullOperator(GCRecordField.StaticName));
+					foreach(UpdateStatement update in UpdateQueryGenerator.GenerateUpdate(member.Owner, properties, criteria)) {
 						update.RecordsAffected = 0;
 						statements.Add(update);
 					}
@@ -199,7 +202,11 @@ namespace DevExpress.Xpo {
 			foreach(XPMemberInfo member in GetReferencesTo(theObject)) {
 				foreach(ObjectRecord record in new ArrayList(Cache.loadedObjects.GetObjects(member.Owner).Values)) {
 					object owner = record.Object;
-					if(owner != null && GetClassInfo(owner).IsAssignableTo(member.Owner) && ReferenceEquals(member.GetValue(owner), theObject))
+					if(owner == null || !GetClassInfo(owner).IsAssignableTo(member.Owner))
+						continue;
+					if(member.Owner.IsGCRecordObject && member.Owner.GetMember(GCRecordField.StaticName).GetValue(owner) != null)
+						continue;
+					if(ReferenceEquals(member.GetValue(owner), theObject))
 						member.SetValue(owner, null);
 				}
 			}

@@ -30,6 +30,4 @@ namespace DevExpress.Xpo.Helpers {
 			}
 		}
 	}
-	public class Purger {
-	}
 }

@@ -3,7 +3,9 @@
  * holds two lists, the objects it references and the objects that refer to it. The clear methods
  * keep the two sides in step by removing the record from each neighbour's opposite list. A uid
  * gives a value identity built from a class's IdClass and a key, suited to hashing and lookups.
- * The result class is a set of plain counters.
+ * The result class is a set of plain counters. The purger reads the objects marked deleted and the
+ * references to them, keeps those that a live object refers to and what they refer to, and deletes
+ * the rest.
  */
 using System;
 using DevExpress.Xpo;
@@ -14,6 +16,8 @@ using System.Collections;
 using System.Collections.Generic;
 using DevExpress.Data.Filtering;
 using DevExpress.Data.Helpers;
+using DevExpress.Xpo.Generators;
+using DevExpress.Xpo.Metadata.Helpers;
 
 namespace DevExpress.Xpo.Helpers {
     public class PurgerObjectRecord {
@@ -113,5 +117,116 @@ namespace DevExpress.Xpo.Helpers {
         public int Purged;
         public int NonPurged;
         public int ReferencedByNonDeletedObjects;
+    }
+    public class Purger {
+        readonly Session session;
+        readonly Hashtable records = new Hashtable();
+        readonly ArrayList referencedByLive = new ArrayList();
+        public Purger(Session session) {
+            this.session = session;
+        }
+        ArrayList Select(XPClassInfo classInfo, CriteriaOperator criteria, params XPMemberInfo[] members) {
+            CriteriaOperatorCollection properties = new CriteriaOperatorCollection();
+            foreach(XPMemberInfo member in members) {
+                properties.Add(new OperandProperty(member.Name));
+            }
+            session.UpdateSchema(classInfo);
+            SelectStatement select = ClientSelectSqlGenerator.GenerateSelect(classInfo, criteria, properties, null, null, null, null, 0);
+            return new ArrayList(session.DataLayer.SelectData(select).ResultSet[0].Rows);
+        }
+        PurgerObjectRecord GetRecord(XPClassInfo classInfo, object key) {
+            return (PurgerObjectRecord)records[new PurgerObjectUid(classInfo, key)];
+        }
+        void ReadDeletedObjects(ArrayList classes) {
+            foreach(XPClassInfo classInfo in classes) {
+                if(classInfo != classInfo.IdClass || !classInfo.IsGCRecordObject) {
+                    continue;
+                }
+                CriteriaOperator deleted = new UnaryOperator(UnaryOperatorType.Not, new NullOperator(GCRecordField.StaticName));
+                foreach(object[] row in Select(classInfo, deleted, classInfo.KeyProperty)) {
+                    PurgerObjectRecord record = new PurgerObjectRecord(this, classInfo, row[0]);
+                    records[record.GetUid()] = record;
+                }
+            }
+        }
+        void ReadReferences(ArrayList classes) {
+            foreach(XPClassInfo classInfo in classes) {
+                if(!classInfo.IsPersistent) {
+                    continue;
+                }
+                XPMemberInfo gcRecord = classInfo.GetMember(GCRecordField.StaticName);
+                foreach(XPMemberInfo member in classInfo.OwnMembers) {
+                    if(!member.IsPersistent || member.ReferenceType == null || !member.ReferenceType.IsGCRecordObject) {
+                        continue;
+                    }
+                    XPMemberInfo[] members = gcRecord == null ? new XPMemberInfo[] { classInfo.KeyProperty, member } : new XPMemberInfo[] { classInfo.KeyProperty, member, gcRecord };
+                    foreach(object[] row in Select(classInfo, new UnaryOperator(UnaryOperatorType.Not, new NullOperator(member.Name)), members)) {
+                        PurgerObjectRecord target = GetRecord(member.ReferenceType, row[1]);
+                        if(target == null) {
+                            continue;
+                        }
+                        PurgerObjectRecord source = gcRecord == null || row[2] == null || row[2] == DBNull.Value ? null : GetRecord(classInfo, row[0]);
+                        if(source == null) {
+                            if(!referencedByLive.Contains(target)) {
+                                referencedByLive.Add(target);
+                            }
+                        } else {
+                            source.ReferencedObjects.Add(target);
+                            target.ReferredByObjects.Add(source);
+                        }
+                    }
+                }
+            }
+        }
+        /// <summary>
+        /// Deletes the rows of the objects marked deleted that no live object refers to, directly
+        /// or through other deleted objects; a group of deleted objects that only refer to each
+        /// other is deleted too.
+        /// </summary>
+        public PurgeResult Purge() {
+            PurgeResult result = new PurgeResult();
+            ArrayList classes = new ArrayList(session.Dictionary.Classes);
+            ReadDeletedObjects(classes);
+            ReadReferences(classes);
+            Hashtable kept = new Hashtable();
+            Stack toKeep = new Stack(referencedByLive);
+            while(toKeep.Count > 0) {
+                PurgerObjectRecord record = (PurgerObjectRecord)toKeep.Pop();
+                if(kept.Contains(record)) {
+                    continue;
+                }
+                kept.Add(record, null);
+                foreach(PurgerObjectRecord referenced in record.ReferencedObjects) {
+                    toKeep.Push(referenced);
+                }
+            }
+            Hashtable keysByClass = new Hashtable();
+            foreach(PurgerObjectRecord record in records.Values) {
+                result.Processed++;
+                if(kept.Contains(record)) {
+                    result.NonPurged++;
+                    continue;
+                }
+                result.Purged++;
+                if(keysByClass[record.ClassInfo] == null) {
+                    keysByClass[record.ClassInfo] = new ArrayList();
+                }
+                ((ArrayList)keysByClass[record.ClassInfo]).Add(record.Key);
+                object cached = session.Cache.loadedObjects.Get(record.ClassInfo, record.Key);
+                if(cached != null) {
+                    session.Cache.loadedObjects.Remove(cached);
+                }
+            }
+            result.ReferencedByNonDeletedObjects = referencedByLive.Count;
+            ArrayList statements = new ArrayList();
+            foreach(DictionaryEntry entry in keysByClass) {
+                XPClassInfo classInfo = (XPClassInfo)entry.Key;
+                statements.AddRange(DeleteQueryGenerator.GenerateDelete(classInfo, new InOperator(classInfo.KeyProperty.Name, (ICollection)entry.Value)));
+            }
+            if(statements.Count > 0) {
+                session.DataLayer.ModifyData((ModificationStatement[])statements.ToArray(typeof(ModificationStatement)));
+            }
+            return result;
+        }
     }
 }

@@ -1,0 +1,62 @@
+using System;
+using System.Drawing;
+using DevExpress.Xpo;
+using DevExpress.Xpo.Metadata;
+
+namespace BackEnd.Tests.Shop {
+	public class Address : XPBaseObject {
+		public Address(Session session) : base(session) { }
+		[Key(true)] public int Oid { get; set; }
+		public string Street { get; set; }
+	}
+	public class Product : XPBaseObject {
+		public Product(Session session) : base(session) { }
+		[Key(true)] public Guid Oid { get; set; }
+		public string Name { get; set; }
+		public Customer Supplier { get; set; }
+		[Aggregated] public Address Warehouse { get; set; }
+		[ValueConverter(typeof(UtcDateTimeConverter))] public DateTime Added { get; set; }
+		[ValueConverter(typeof(ImageValueConverter))] public Image Picture { get; set; }
+		[Delayed]
+		public string Manual {
+			get { return (string)GetDelayedPropertyValue("Manual"); }
+			set { SetDelayedPropertyValue("Manual", value); }
+		}
+	}
+	public class Person : XPBaseObject {
+		public Person(Session session) : base(session) { }
+		[Key(true)] public int Oid { get; set; }
+		public string Name { get; set; }
+	}
+	public class Employee : Person {
+		public Employee(Session session) : base(session) { }
+		public decimal Salary { get; set; }
+	}
+	[MapInheritance(MapInheritanceType.ParentTable)]
+	public class Manager : Employee {
+		public Manager(Session session) : base(session) { }
+		public int Reports { get; set; }
+	}
+	[OptimisticLocking]
+	public class Account : XPBaseObject {
+		public Account(Session session) : base(session) { }
+		[Key(true)] public int Oid { get; set; }
+		public decimal Balance { get; set; }
+	}
+	public class Tag : XPBaseObject {
+		public Tag(Session session) : base(session) { }
+		[Key] public string Code { get; set; }
+	}
+	[DeferredDeletion]
+	public class Article : XPBaseObject {
+		public Article(Session session) : base(session) { }
+		[Key(true)] public int Oid { get; set; }
+		public string Title { get; set; }
+		public Article Previous { get; set; }
+	}
+	public class Comment : XPBaseObject {
+		public Comment(Session session) : base(session) { }
+		[Key(true)] public int Oid { get; set; }
+		public Article Article { get; set; }
+	}
+}
