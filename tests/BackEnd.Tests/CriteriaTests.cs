@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using DevExpress.Data.Filtering;
+using DevExpress.Data.Filtering.Exceptions;
 using DevExpress.Data.Filtering.Helpers;
 using DevExpress.Xpo.DB.Helpers;
 using Xunit;
@@ -99,6 +100,50 @@ namespace BackEnd.Tests {
 			Assert.Equal(3, new ExpressionEvaluator(groupDescriptor, new AggregateOperand(null, null, Aggregate.Count, null)).Evaluate(group));
 			Assert.Equal("N", new ExpressionEvaluator(groupDescriptor, P("Region")).Evaluate(group));
 			Assert.Null(new ExpressionEvaluator(groupDescriptor, new AggregateOperand(null, P("Total"), Aggregate.Max, null)).Evaluate(new ArrayList()));
+		}
+		[Fact]
+		public void Job12_ParsedCriteriaSelectsObjectsThroughReferencePathAndCollectionAggregate() {
+			ArrayList customers = new ArrayList {
+				Obj("Name", "Ann", "Address", Obj("City", "Oslo"), "Orders", new ArrayList { Obj("Total", 5), Obj("Total", 20) }),
+				Obj("Name", "Bob", "Address", Obj("City", "Oslo"), "Orders", new ArrayList { Obj("Total", 5) }),
+				Obj("Name", "Cid", "Address", Obj("City", "Bergen"), "Orders", new ArrayList { Obj("Total", 50) }),
+				Obj("Name", "Dan", "Orders", new ArrayList { Obj("Total", 50) }),
+				Obj("Name", "Eve", "Address", Obj("City", "OSLO"), "Orders", new ArrayList { Obj("Total", 10.5m) })
+			};
+			ExpressionEvaluator evaluator = new ExpressionEvaluator(Descriptor, CriteriaOperator.Parse("Address.City = 'oslo' and [Orders][Total > 10].Count() > 0"));
+			ArrayList names = new ArrayList();
+			foreach(Hashtable customer in customers) {
+				if(evaluator.Fit(customer))
+					names.Add(customer["Name"]);
+			}
+			Assert.Equal(new object[] { "Ann", "Eve" }, names.ToArray());
+		}
+		[Fact]
+		public void Parser_PrecedenceLiteralsPathsFunctionsAndAggregates() {
+			Hashtable row = Obj("A", 1, "Note", null, "Order Date", 3, "Orders", new ArrayList { Obj("Total", 2), Obj("Total", 30) });
+			Assert.IsType<OperandProperty>(CriteriaOperator.Parse("Name"));
+			Assert.Null(CriteriaOperator.Parse("  "));
+			Assert.Equal(7, Eval(row, CriteriaOperator.Parse("1 + 2 * 3")));
+			Assert.Equal(-3, Eval(row, CriteriaOperator.Parse("-(1 + 2) % 4")));
+			Assert.Equal(1.5m, Eval(row, CriteriaOperator.Parse("1.5")));
+			Assert.Equal(3000000000L, Eval(row, CriteriaOperator.Parse("3000000000")));
+			Assert.Equal("O'Brien", Eval(row, CriteriaOperator.Parse("'O''Brien'")));
+			Assert.Equal(true, Eval(row, CriteriaOperator.Parse("NOT A = 2 AND Note is null || A = 5")));
+			Assert.Equal(false, Eval(row, CriteriaOperator.Parse("Not (A = 1 Or A = 2)")));
+			Assert.Equal(true, Eval(row, CriteriaOperator.Parse("[Order Date] In (2, 3) && [Order Date] Between(3, 4) and (Note Is Not Null) = false")));
+			Assert.Equal("d", Eval(row, CriteriaOperator.Parse("Iif(IsNull(Note, 'x') == 'X', 'd', 'e')")));
+			Assert.Equal(30, Eval(row, CriteriaOperator.Parse("[Orders][Total > ^.A].Max(Total)")));
+			Assert.Equal(true, Eval(row, CriteriaOperator.Parse("Orders.Exists() and Orders.Sum(Total * 2) = 64")));
+			AggregateOperand groupSum = Assert.IsType<AggregateOperand>(CriteriaOperator.Parse("sum(Total)"));
+			Assert.Null(groupSum.CollectionProperty);
+			Assert.Equal(Aggregate.Sum, groupSum.AggregateType);
+		}
+		[Fact]
+		public void Parser_SyntaxErrorsNameThePosition() {
+			Assert.Contains("position 6", Assert.Throws<CriteriaParserException>(() => CriteriaOperator.Parse("A = (1")).Message);
+			Assert.Contains("position 4", Assert.Throws<CriteriaParserException>(() => CriteriaOperator.Parse("A = 'abc")).Message);
+			Assert.Contains("position 6", Assert.Throws<CriteriaParserException>(() => CriteriaOperator.Parse("A = 1 B")).Message);
+			Assert.Contains("position 20", Assert.Throws<CriteriaParserException>(() => CriteriaOperator.Parse("[Orders][Total > 1].Name")).Message);
 		}
 	}
 }

@@ -347,8 +347,4 @@ namespace DevExpress.Data.Filtering.Helpers {
 		public object Visit(OperandValue theOperand) { throw new NotImplementedException(); }
 		public object Visit(FunctionOperator theOperator) { throw new NotImplementedException(); }
 	}
-	public class CriteriaParser {
-		public CriteriaParser(string text) { }
-		public CriteriaOperator Parse() { throw new NotImplementedException(); }
-	}
 }
