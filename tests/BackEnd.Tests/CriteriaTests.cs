@@ -31,6 +31,9 @@ namespace BackEnd.Tests {
 			public override bool Equals(object obj) { return true; }
 			public override int GetHashCode() { return 0; }
 		}
+		class TypeResolver : CriteriaTypeResolverBase {
+			public Type Resolve(string criteria) { return Process(CriteriaOperator.Parse(criteria)); }
+		}
 		enum Kind { A, B }
 		static readonly EvaluatorContextDescriptor Descriptor = new HashtableDescriptor();
 		static Hashtable Obj(params object[] pairs) {
@@ -144,6 +147,16 @@ namespace BackEnd.Tests {
 			Assert.Contains("position 4", Assert.Throws<CriteriaParserException>(() => CriteriaOperator.Parse("A = 'abc")).Message);
 			Assert.Contains("position 6", Assert.Throws<CriteriaParserException>(() => CriteriaOperator.Parse("A = 1 B")).Message);
 			Assert.Contains("position 20", Assert.Throws<CriteriaParserException>(() => CriteriaOperator.Parse("[Orders][Total > 1].Name")).Message);
+		}
+		[Fact]
+		public void TypeResolver_ArithmeticWidensPredicatesAreBoolFunctionsFollowTheirResult() {
+			TypeResolver resolver = new TypeResolver();
+			Assert.Equal(typeof(long), resolver.Resolve("1 + 3000000000"));
+			Assert.Equal(typeof(decimal), resolver.Resolve("-(2 * 1.5)"));
+			Assert.Equal(typeof(string), resolver.Resolve("'a' + 1"));
+			Assert.Equal(typeof(bool), resolver.Resolve("1 < 2 Or Not (1 In (2, 3))"));
+			Assert.Equal(typeof(string), resolver.Resolve("Iif(1 = 2, 'a', null)"));
+			Assert.Equal(typeof(object), resolver.Resolve("IsNull(null, 1)"));
 		}
 	}
 }

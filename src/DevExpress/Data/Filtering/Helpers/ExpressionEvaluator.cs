@@ -79,8 +79,9 @@ namespace DevExpress.Data.Filtering.Helpers {
 		/// with decimal gives Double. Enums count as their underlying type.
 		/// </summary>
 		static TypeCode GetCommonType(object left, object right) {
-			TypeCode l = Convert.GetTypeCode(left);
-			TypeCode r = Convert.GetTypeCode(right);
+			return GetCommonType(Convert.GetTypeCode(left), Convert.GetTypeCode(right));
+		}
+		internal static TypeCode GetCommonType(TypeCode l, TypeCode r) {
 			TypeCode max = l > r ? l : r;
 			TypeCode min = l > r ? r : l;
 			if(max == TypeCode.Decimal && (min == TypeCode.Single || min == TypeCode.Double))
@@ -336,15 +337,5 @@ namespace DevExpress.Data.Filtering.Helpers {
 			throw new InvalidOperationException("A sub-query cannot be evaluated; turn it into an aggregate operand first.");
 		}
 		#endregion
-	}
-	public abstract class CriteriaTypeResolverBase : ICriteriaVisitor {
-		protected Type Process(CriteriaOperator criteria) { throw new NotImplementedException(); }
-		public object Visit(BetweenOperator theOperator) { throw new NotImplementedException(); }
-		public object Visit(BinaryOperator theOperator) { throw new NotImplementedException(); }
-		public object Visit(UnaryOperator theOperator) { throw new NotImplementedException(); }
-		public object Visit(InOperator theOperator) { throw new NotImplementedException(); }
-		public object Visit(GroupOperator theOperator) { throw new NotImplementedException(); }
-		public object Visit(OperandValue theOperand) { throw new NotImplementedException(); }
-		public object Visit(FunctionOperator theOperator) { throw new NotImplementedException(); }
 	}
 }
