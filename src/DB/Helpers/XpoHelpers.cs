@@ -185,17 +185,17 @@ namespace DevExpress.Xpo.DB.Helpers {
 				// even on an exception, so sibling operands keep the outer base.
 				currentBasePath = GetRootBasedPath(container.Node.Alias);
 				try {
-					// The collection path is built from the root-based path, not from the relative
-					// one.
-					OperandProperty propertyPath = new OperandProperty(DotJoinPath(currentBasePath));
+					// The collection path is relative to the outer base, as the evaluator enters it
+					// from the current context.
+					OperandProperty propertyPath = new OperandProperty(collectionName);
 					CriteriaOperator property = null;
 					if(!object.ReferenceEquals(container.AggregateProperty, null)) {
 						if(container.AggregateProperty is QueryOperand) {
 							property = new OperandProperty(GetName((QueryOperand)container.AggregateProperty));
 						} else {
-							// An aggregate property that is not a column operand is passed through
-							// without being rebuilt.
-							property = container.AggregateProperty;
+							// An aggregate property that is not a column operand is rebuilt too, so
+							// the columns in it become paths.
+							property = Process(container.AggregateProperty);
 						}
 					}
 					CriteriaOperator condition = Process(container.Node.Condition);
@@ -212,7 +212,7 @@ namespace DevExpress.Xpo.DB.Helpers {
 					if(container.AggregateProperty is QueryOperand) {
 						property = new OperandProperty(GetName((QueryOperand)container.AggregateProperty));
 					} else {
-						property = container.AggregateProperty;
+						property = Process(container.AggregateProperty);
 					}
 				}
 				CriteriaOperator condition = null;
