@@ -1,10 +1,12 @@
 using System;
+using System.Collections;
 using System.Data;
 using DevExpress.Data.Filtering;
 using DevExpress.Xpo;
 using DevExpress.Xpo.DB;
 using DevExpress.Xpo.DB.Exceptions;
 using DevExpress.Xpo.DB.Helpers;
+using DevExpress.Xpo.Metadata;
 using Xunit;
 
 namespace BackEnd.Tests {
@@ -162,6 +164,25 @@ namespace BackEnd.Tests {
 			Assert.Contains("Shop.Customer", e.Message);
 			Assert.Equal(UpdateSchemaResult.FirstTableNotExists, new InMemoryDataStore(data, AutoCreateOption.DatabaseAndSchema).UpdateSchema(true, Customer, Order));
 			Assert.Empty(data.Tables);
+		}
+		[Fact]
+		public void DataLayer_SchemaInitOncePerCreatedTableAndClearDatabaseEmptiesThem() {
+			DataSet data = new DataSet();
+			XPDictionary dictionary = new XPDictionary();
+			SimpleDataLayer layer = new SimpleDataLayer(dictionary, new InMemoryDataStore(data, AutoCreateOption.DatabaseAndSchema));
+			ArrayList inits = new ArrayList();
+			layer.SchemaInit += delegate(object sender, SchemaInitEventArgs e) { inits.Add(e.Table.ClassType); };
+			XPClassInfo order = dictionary.GetClassInfo(typeof(Shop.Order));
+			Assert.Equal(UpdateSchemaResult.FirstTableNotExists, layer.UpdateSchema(true, order));
+			Assert.Empty(data.Tables);
+			layer.UpdateSchema(false, order);
+			layer.UpdateSchema(false, dictionary.GetClassInfo(typeof(Shop.Customer)), order);
+			Assert.Equal(new object[] { typeof(Shop.Order), typeof(Shop.Customer) }, inits.ToArray());
+			Assert.Equal(2, data.Relations.Count);
+			layer.ModifyData(new InsertStatement(order.Table, null), new InsertStatement(dictionary.GetClassInfo(typeof(Shop.Customer)).Table, null));
+			layer.ClearDatabase();
+			foreach(DataTable table in data.Tables)
+				Assert.Empty(table.Rows);
 		}
 	}
 }
