@@ -33,11 +33,12 @@ namespace DevExpress.Xpo.DB {
 				return UpdateSchemaResult.FirstTableNotExists;
 			bool create = AutoCreateOption == AutoCreateOption.DatabaseAndSchema;
 			foreach(DBTable table in tables) {
-				DataTable dataTable = Data.Tables[table.Name];
-				if(dataTable == null && !create)
-					throw new SchemaCorrectionNeededException("The table " + table.Name + " does not exist in the data store.");
-				if(!create)
+				if(!create) {
+					// Without leave to create, the table must exist.
+					GetTable(table.Name);
 					continue;
+				}
+				DataTable dataTable = Data.Tables[table.Name];
 				bool isNew = dataTable == null;
 				if(isNew)
 					dataTable = Data.Tables.Add(table.Name);
