@@ -221,7 +221,11 @@ namespace DevExpress.Xpo.Helpers {
             ArrayList statements = new ArrayList();
             foreach(DictionaryEntry entry in keysByClass) {
                 XPClassInfo classInfo = (XPClassInfo)entry.Key;
-                statements.AddRange(DeleteQueryGenerator.GenerateDelete(classInfo, new InOperator(classInfo.KeyProperty.Name, (ICollection)entry.Value)));
+                ICollection keys = (ICollection)entry.Value;
+                foreach(DeleteStatement delete in DeleteQueryGenerator.GenerateDelete(classInfo, new InOperator(classInfo.KeyProperty.Name, keys))) {
+                    delete.RecordsAffected = keys.Count;
+                    statements.Add(delete);
+                }
             }
             if(statements.Count > 0) {
                 session.DataLayer.ModifyData((ModificationStatement[])statements.ToArray(typeof(ModificationStatement)));
