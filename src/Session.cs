@@ -29,7 +29,7 @@ namespace DevExpress.Xpo {
 		XPObjectTypesManager typesManager;
 		LockingOption lockingOption = LockingOption.Optimistic;
 		bool inTransaction;
-		ArrayList deferredDeleted = new ArrayList();
+		internal ArrayList deferredDeleted = new ArrayList();
 		internal Processing processingSave;
 		internal Processing processingDelete;
 		public event ObjectManipulationEventHandler ObjectSaving;
@@ -127,6 +127,10 @@ namespace DevExpress.Xpo {
 			processingSave.ProcessResults(result);
 			foreach(object theObject in deleted) {
 				ClearLoadedReferences(theObject);
+				foreach(XPMemberInfo member in GetClassInfo(theObject).ObjectProperties) {
+					if(member.GetAssociatedCollectionProperty() != null)
+						member.SetValue(theObject, null);
+				}
 				IXPObject xpObject = theObject as IXPObject;
 				if(xpObject != null)
 					xpObject.OnDeleted();

@@ -75,7 +75,7 @@ namespace DevExpress.Xpo.Helpers {
 			added.Add(intermediateObject);
 			if(removed != null)
 				removed.Remove(intermediateObject);
-			int result = base.Add(intermediateObject);
+			int result = base.Add(newObject);
 			XPBaseCollection rc = GetReferredCollection(newObject);
 			((XPRefCollectionHelperManyToMany)rc.Helper).AddIntermediateObject(intermediateObject, OwnerObject);
 			rc.BaseAdd(OwnerObject);
