@@ -35,4 +35,34 @@ namespace BackEnd.Tests.Shop {
 			set { Customer old = customer; customer = value; OnChanged("Customer", old, value); }
 		}
 	}
+	public class Author : XPBaseObject {
+		public Author(Session session) : base(session) { }
+		[Key(true)]
+		public int Oid { get; set; }
+		public string Name { get; set; }
+		XPCollection<Book> books;
+		[Association("Authors-Books")]
+		public XPCollection<Book> Books {
+			get {
+				if(books == null)
+					books = new XPCollection<Book>(Session, this, ClassInfo.GetMember("Books"));
+				return books;
+			}
+		}
+	}
+	public class Book : XPBaseObject {
+		public Book(Session session) : base(session) { }
+		[Key(true)]
+		public int Oid { get; set; }
+		public string Title { get; set; }
+		XPCollection<Author> authors;
+		[Association("Authors-Books")]
+		public XPCollection<Author> Authors {
+			get {
+				if(authors == null)
+					authors = new XPCollection<Author>(Session, this, ClassInfo.GetMember("Authors"));
+				return authors;
+			}
+		}
+	}
 }
