@@ -11,7 +11,6 @@ using System.Collections;
 using System.ComponentModel;
 using DevExpress.Data.Filtering;
 using DevExpress.Data.Filtering.Helpers;
-using DevExpress.Xpo.DB;
 using DevExpress.Xpo.Exceptions;
 using DevExpress.Xpo.Helpers;
 using DevExpress.Xpo.Metadata;
