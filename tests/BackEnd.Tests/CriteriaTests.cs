@@ -1,5 +1,8 @@
 using System;
 using System.Collections;
+using System.Linq;
+using BackEnd.Tests.Shop;
+using DevExpress.Xpo;
 using DevExpress.Data.Filtering;
 using DevExpress.Data.Filtering.Exceptions;
 using DevExpress.Data.Filtering.Helpers;
@@ -106,20 +109,21 @@ namespace BackEnd.Tests {
 		}
 		[Fact]
 		public void Job12_ParsedCriteriaSelectsObjectsThroughReferencePathAndCollectionAggregate() {
-			ArrayList customers = new ArrayList {
-				Obj("Name", "Ann", "Address", Obj("City", "Oslo"), "Orders", new ArrayList { Obj("Total", 5), Obj("Total", 20) }),
-				Obj("Name", "Bob", "Address", Obj("City", "Oslo"), "Orders", new ArrayList { Obj("Total", 5) }),
-				Obj("Name", "Cid", "Address", Obj("City", "Bergen"), "Orders", new ArrayList { Obj("Total", 50) }),
-				Obj("Name", "Dan", "Orders", new ArrayList { Obj("Total", 50) }),
-				Obj("Name", "Eve", "Address", Obj("City", "OSLO"), "Orders", new ArrayList { Obj("Total", 10.5m) })
-			};
-			ExpressionEvaluator evaluator = new ExpressionEvaluator(Descriptor, CriteriaOperator.Parse("Address.City = 'oslo' and [Orders][Total > 10].Count() > 0"));
-			ArrayList names = new ArrayList();
-			foreach(Hashtable customer in customers) {
-				if(evaluator.Fit(customer))
-					names.Add(customer["Name"]);
+			Session session = new Session();
+			ArrayList orders = new ArrayList();
+			foreach(object[] data in new object[][] { new object[] { "Oslo", 5m, 20m }, new object[] { "Rome", 5m, 20m }, new object[] { "OSLO", 5m, 8m } }) {
+				Customer customer = new Customer(session);
+				customer.City = (string)data[0];
+				for(int i = 1; i < data.Length; i++) {
+					Order order = new Order(session);
+					order.Total = (decimal)data[i];
+					order.Customer = customer;
+					orders.Add(order);
+				}
 			}
-			Assert.Equal(new object[] { "Ann", "Eve" }, names.ToArray());
+			EvaluatorContextDescriptor descriptor = session.GetClassInfo<Order>().GetEvaluatorContextDescriptor();
+			ExpressionEvaluator evaluator = new ExpressionEvaluator(descriptor, CriteriaOperator.Parse("Customer.City = 'oslo' and [Customer.Orders][Total > 10].Count() = 1 and Total < 10"));
+			Assert.Equal(new object[] { orders[0] }, new ArrayList(orders).ToArray().Where(evaluator.Fit).ToArray());
 		}
 		[Fact]
 		public void Parser_PrecedenceLiteralsPathsFunctionsAndAggregates() {
