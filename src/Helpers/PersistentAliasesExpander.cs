@@ -159,8 +159,9 @@ namespace DevExpress.Xpo.Helpers {
             if(object.ReferenceEquals(aggregatedProperty, null) || aggregatedProperty.PropertyName == null || aggregatedProperty.PropertyName.Length == 0) {
                 nestedInfos = ClassInfos;
             } else {
-                int upLevels = GetUpLevels(aggregatedProperty.PropertyName);
-                string nakedPropName = aggregatedProperty.PropertyName.Substring(upLevels * 2);
+                // The path is resolved as written, without the prefix, which leads to this stack.
+                int upLevels = GetUpLevels(theOperand.CollectionProperty.PropertyName);
+                string nakedPropName = theOperand.CollectionProperty.PropertyName.Substring(upLevels * 2);
                 MemberInfoCollection indirectCollectionInfoPath = new MemberInfoCollection(ClassInfos[upLevels], nakedPropName, true);
                 // Passing Count as the alias position pushes every member of the path, so the
                 // collection element type lands at index 0.
