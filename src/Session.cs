@@ -19,7 +19,6 @@ using DevExpress.Xpo.Metadata;
 using DevExpress.Xpo.Metadata.Helpers;
 
 namespace DevExpress.Xpo {
-	[ToolboxItem(true)]
 	public class Session : Component {
 		static Session defaultSession;
 		protected XPDictionary dict;
