@@ -64,7 +64,7 @@ namespace BackEnd.Tests {
 			Session session = new Session(layer);
 			foreach(string[] c in new string[][] { new string[] { "Cid", "Rome" }, new string[] { "Ann", "Oslo" }, new string[] { "Bob", "Oslo" } }) {
 				Order order = new Order(session);
-				order.Total = c[0].Length * 10;
+				order.Total = c[0][0] - 'A';
 				order.Customer = NewCustomer(session, c[0], c[1]);
 				order.Save();
 			}
@@ -76,6 +76,7 @@ namespace BackEnd.Tests {
 			Assert.Equal("Cid", rome.Customer.Name);
 			Assert.Equal("Bob", ((Customer)second.FindObject(typeof(Customer), CriteriaOperator.Parse("Title = 'Bob of Oslo'"))).Name);
 			Assert.Null(second.FindObject(typeof(Customer), CriteriaOperator.Parse("Name = 'Dan'")));
+			Assert.Equal(new ArrayList { "Bob", "Cid" }, Names(second.GetObjects(second.GetClassInfo<Customer>(), CriteriaOperator.Parse("[Orders][Total >= 1].Exists()"), new SortProperty[] { new SortProperty("Name", SortingDirection.Ascending) }, 0)));
 		}
 		[Fact]
 		public void Job05_DeletedObjectIsGoneAndReferencesToItAreCleared() {
