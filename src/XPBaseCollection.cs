@@ -107,10 +107,8 @@ namespace DevExpress.Xpo {
 				return Session.GetObjects(Helper.InternalObjectClassInfo, Helper.Criteria, GetSortProperties(), 0, null, false);
 			CriteriaOperator hint = PersistentCriteriaInTransactionHintCriteriaGenerator.GetHintCriteria(Session, classInfo, filter);
 			ArrayList objects = new ArrayList(Session.GetObjects(classInfo, hint, GetSortProperties(), 0, null, false));
-			if(Session.processingSave != null) {
+			if(Session.processingSave != null)
 				AddPending(objects, classInfo, Session.processingSave.ProcessedList);
-				AddPending(objects, classInfo, Session.processingSave.ProcessingList);
-			}
 			if(Session.processingDelete != null) {
 				foreach(object theObject in Session.processingDelete.ProcessedList)
 					objects.Remove(theObject);
@@ -130,9 +128,9 @@ namespace DevExpress.Xpo {
 		}
 		static ArrayList Fit(IEnumerable objects, XPClassInfo classInfo, CriteriaOperator criteria, bool caseSensitive) {
 			ArrayList result = new ArrayList();
-			ExpressionEvaluator evaluator = ReferenceEquals(criteria, null) ? null : new ExpressionEvaluator(classInfo.GetEvaluatorContextDescriptor(), criteria, caseSensitive);
+			ExpressionEvaluator evaluator = new ExpressionEvaluator(classInfo.GetEvaluatorContextDescriptor(), criteria, caseSensitive);
 			foreach(object theObject in objects) {
-				if(evaluator == null || evaluator.Fit(theObject))
+				if(evaluator.Fit(theObject))
 					result.Add(theObject);
 			}
 			return result;
