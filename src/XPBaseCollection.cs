@@ -140,6 +140,7 @@ namespace DevExpress.Xpo {
 		public SortingCollection Sorting {
 			get { return sorting; }
 			set {
+				SortingCollection previous = sorting;
 				sorting = new SortingCollection(this);
 				if(value != null)
 					sorting.Add(value);
@@ -147,7 +148,12 @@ namespace DevExpress.Xpo {
 					return;
 				if(sorting.Count > 0) {
 					ArrayList objects = new ArrayList(Helper.ObjList);
-					objects.Sort(XPCollectionCompare.CreateComparer(sorting, caseSensitive, GetSortingDescriptors(GetObjectClassInfo())));
+					try {
+						objects.Sort(XPCollectionCompare.CreateComparer(sorting, caseSensitive, GetSortingDescriptors(GetObjectClassInfo())));
+					} catch {
+						sorting = previous;
+						throw;
+					}
 					Helper.ObjList.Clear();
 					foreach(object theObject in objects)
 						Helper.ObjList.Add(theObject);

@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Data;
 using BackEnd.Tests.Shop;
 using DevExpress.Data.Filtering;
+using DevExpress.Data.Filtering.Exceptions;
 using DevExpress.Xpo;
 using DevExpress.Xpo.DB;
 using DevExpress.Xpo.Exceptions;
@@ -126,6 +127,9 @@ namespace BackEnd.Tests {
 			binding.ApplySort(((ITypedList)customers).GetItemProperties(null)["Name"], ListSortDirection.Descending);
 			Assert.Equal("Cid,Bob,Ann", Names(customers));
 			Assert.Equal(1, binding.Find(((ITypedList)customers).GetItemProperties(null)["Name"], "Bob"));
+			Assert.Throws<InvalidPropertyPathException>(delegate() { customers.Sorting = new SortingCollection(null, new SortProperty("Colour", SortingDirection.Ascending)); });
+			customers.Clear();
+			Assert.Equal("Cid,Bob,Ann", Names(customers));
 			Assert.True(binding.AllowNew && binding.AllowRemove);
 			customers.BindingBehavior = CollectionBindingBehavior.AllowNew;
 			Assert.True(binding.AllowNew);
