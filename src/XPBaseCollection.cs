@@ -173,14 +173,17 @@ namespace DevExpress.Xpo {
 			get {
 				if(displayableProperties != null)
 					return displayableProperties;
-				ArrayList names = new ArrayList();
-				foreach(XPMemberInfo member in GetObjectClassInfo().Members) {
-					if(member.IsPublic && (member.IsPersistent || member.IsCollection))
-						names.Add(member.Name);
-				}
-				return string.Join(";", (string[])names.ToArray(typeof(string)));
+				return GetDisplayableProperties(GetObjectClassInfo());
 			}
 			set { displayableProperties = value; }
+		}
+		static string GetDisplayableProperties(XPClassInfo classInfo) {
+			ArrayList names = new ArrayList();
+			foreach(XPMemberInfo member in classInfo.Members) {
+				if(member.IsPublic && (member.IsPersistent || member.IsCollection))
+					names.Add(member.Name);
+			}
+			return string.Join(";", (string[])names.ToArray(typeof(string)));
 		}
 		public CollectionBindingBehavior BindingBehavior { get { return bindingBehavior; } set { bindingBehavior = value; } }
 		protected void InvokeListChanged(ListChangedType changedType, int newIndex) {
@@ -199,7 +202,15 @@ namespace DevExpress.Xpo {
 		PropertyDescriptorCollection ITypedList.GetItemProperties(PropertyDescriptor[] listAccessors) {
 			PropertyDescriptorCollection result = new PropertyDescriptorCollection(null);
 			XPClassInfo classInfo = GetObjectClassInfo();
-			foreach(string name in DisplayableProperties.Split(';')) {
+			string names = DisplayableProperties;
+			if(listAccessors != null) {
+				foreach(PropertyDescriptor accessor in listAccessors) {
+					MemberInfoCollection path = new MemberInfoCollection(classInfo, accessor.Name, true);
+					classInfo = path[path.Count - 1].CollectionElementType;
+					names = GetDisplayableProperties(classInfo);
+				}
+			}
+			foreach(string name in names.Split(';')) {
 				if(name.Length > 0)
 					result.Add(new MemberPathDescriptor(classInfo, name));
 			}

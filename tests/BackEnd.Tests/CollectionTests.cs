@@ -130,6 +130,10 @@ namespace BackEnd.Tests {
 			Assert.Throws<InvalidPropertyPathException>(delegate() { customers.Sorting = new SortingCollection(null, new SortProperty("Colour", SortingDirection.Ascending)); });
 			customers.Clear();
 			Assert.Equal("Cid,Bob,Ann", Names(customers));
+			ITypedList typed = customers;
+			PropertyDescriptorCollection orderProperties = typed.GetItemProperties(new PropertyDescriptor[] { typed.GetItemProperties(null)["Orders"] });
+			Assert.Equal(typeof(decimal), orderProperties["Total"].PropertyType);
+			Assert.Null(orderProperties["Name"]);
 			Assert.True(binding.AllowNew && binding.AllowRemove);
 			customers.BindingBehavior = CollectionBindingBehavior.AllowNew;
 			Assert.True(binding.AllowNew);
