@@ -154,6 +154,7 @@ namespace DevExpress.Xpo.Generators {
 				generator = new SubSelectQueryGenerator(this, collectionPath, member.CollectionElementType, theOperand.AggregatedExpression, theOperand.AggregateType, collectionCriteriaPatcher);
 				link = new BinaryOperator(new OperandProperty(member.GetAssociatedProperty().Name), ownerKey, BinaryOperatorType.Equal);
 			}
+			generator.currentJoinType = currentJoinType;
 			BaseStatement subStatement = generator.GenerateSelect(CriteriaOperator.And(theOperand.Condition, link));
 			CriteriaOperator aggregateProperty = null;
 			if(!ReferenceEquals(theOperand.AggregatedExpression, null))

@@ -134,6 +134,9 @@ namespace BackEnd.Tests.QueryGen {
 			Assert.Equal("Bob,300;Ann,200", Select(typeof(GCustomer), "[OrdersTotal] >= 200 And [Orders][[Total] > 100].Exists()", "Name;OrdersTotal", "Name", SortingDirection.Descending));
 			Assert.Equal("Bob", Run(Statement(typeof(GCustomer), null, new string[] { "Name" }, "OrdersTotal", SortingDirection.Descending, null, null, 1)));
 			Assert.Equal("150;50", Select(typeof(GOrder), "[Customer.Name] = 'Ann'", "Total", "Total", SortingDirection.Descending));
+			// The order without a customer stays, whether an aggregate over its customer is a column or the sort key.
+			Assert.Equal("10,0,;50,2,200;150,2,200;300,1,300", Select(typeof(GOrder), null, "Total;Customer.Orders.Count();Customer.OrdersTotal", "Total", SortingDirection.Ascending));
+			Assert.Equal("10;50;150;300", Select(typeof(GOrder), null, "Total", "Customer.OrdersTotal", SortingDirection.Ascending));
 			SelectStatement grouped = Statement(typeof(GOrder), "[Total] > 20", new string[] { "Customer.Name", "Sum(Total)", "Count()" }, "Customer.Name", SortingDirection.Ascending,
 				new string[] { "Customer.Name" }, "Sum(Total) > 100", 0);
 			Assert.Equal("Ann,200,2;Bob,300,1", Run(grouped));
