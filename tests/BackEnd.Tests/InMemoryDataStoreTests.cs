@@ -117,7 +117,7 @@ namespace BackEnd.Tests {
 			Assert.Equal(new object[][] { new object[] { 1, 60L }, new object[] { 0, 10L }, new object[] { 1, 30L } }, store.SelectData(customers).ResultSet[0].Rows);
 		}
 		[Fact]
-		public void Job13_OfflineDataStoreMergesCommittedInsertsIntoItsDataSet() {
+		public void Job13_OfflineDataStoreMergesCommittedInsertsUpdatesAndDeletesIntoItsDataSet() {
 			DataSet offline = new DataSet();
 			CreateStore(offline);
 			OfflineDataStore store = new OfflineDataStore(offline);
@@ -127,6 +127,11 @@ namespace BackEnd.Tests {
 			Assert.Equal(customer["Oid"], offline.Tables["Shop.Order"].Rows[0]["Customer"]);
 			Assert.Throws<SchemaCorrectionNeededException>(() => store.ModifyData(Insert(Customer, 0, "Name", "B"), Insert(Table("Shop.Other"), 1)));
 			Assert.Single(offline.Tables["Shop.Customer"].Rows);
+			store.ModifyData(Statement(new UpdateStatement(Customer, null), null, 1, "Name", "Z"));
+			store.ModifyData(Statement(new DeleteStatement(Order, null), null, 1));
+			store.ModifyData();
+			Assert.Equal("Z", Assert.Single(offline.Tables["Shop.Customer"].Select())["Name"]);
+			Assert.Empty(offline.Tables["Shop.Order"].Select());
 		}
 		[Fact]
 		public void ModifyData_IdentitiesComeBackAndResolveLaterInTheBatch() {

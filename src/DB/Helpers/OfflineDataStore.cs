@@ -15,9 +15,9 @@ namespace DevExpress.Xpo.DB.Helpers {
 		}
 		protected override void DoCommit() {
 			DataSet changes = Data.GetChanges();
-			// Keeps existing pending changes in the target, and fails on any table or column the
-			// target lacks.
-			OfflineData.Merge(changes, true, MissingSchemaAction.Error);
+			// The committed values replace the target's current ones, deleted rows are deleted there,
+			// and any table or column the target lacks fails; with no changes there is nothing to merge.
+			if(changes != null) OfflineData.Merge(changes, false, MissingSchemaAction.Error);
 			base.DoCommit();
 		}
 	}
