@@ -17,7 +17,8 @@ namespace DevExpress.Xpo.DB.Helpers {
 			DataSet changes = Data.GetChanges();
 			// The committed values replace the target's current ones, deleted rows are deleted there,
 			// and any table or column the target lacks fails; with no changes there is nothing to merge.
-			if(changes != null) OfflineData.Merge(changes, false, MissingSchemaAction.Error);
+			if(changes != null)
+				OfflineData.Merge(changes, false, MissingSchemaAction.Error);
 			base.DoCommit();
 		}
 	}
