@@ -272,7 +272,7 @@ namespace DevExpress.Xpo {
 		public object GetObjectByKey(XPClassInfo classInfo, object id) {
 			object cached = Cache.loadedObjects.Get(classInfo, id);
 			if(cached != null)
-				return cached;
+				return GetClassInfo(cached).IsAssignableTo(classInfo) ? cached : null;
 			CriteriaOperator criteria = new BinaryOperator(new OperandProperty(classInfo.KeyProperty.Name), new OperandValue(id), BinaryOperatorType.Equal);
 			foreach(object theObject in GetObjects(classInfo, criteria, null, 1, null, false))
 				return theObject;

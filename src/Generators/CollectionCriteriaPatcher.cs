@@ -25,20 +25,20 @@ namespace DevExpress.Xpo.Generators
 			}
 			if (TypesPatchManager != null) {
 				TypesPatchManager.EnsureIsTypedObjectValid();
-				// Only classes mapped to their own table get the type restriction.
-				if (classInfo.TableMapType == MapInheritanceType.OwnTable) {
-					TypesPatchManager.GetObjectType(classInfo);
-					if (classInfo.IsTypedObject){
-						ArrayList arrTypes = new ArrayList();
-						// The list contains every registered type assignable to classInfo, so the
-						// class itself and all its subclasses pass.
-						foreach (XPObjectType objType in TypesPatchManager.AllTypes.Values) {
-							if (objType.TypeClassInfo.IsAssignableTo(classInfo)) 
-								arrTypes.Add(objType);
-						}
-						InOperator objType_in_XPObjectTypes = new InOperator("ObjectType", arrTypes);
-						crit = CriteriaOperator.And(objType_in_XPObjectTypes, crit);
+				TypesPatchManager.GetObjectType(classInfo);
+				if (classInfo.IsTypedObject){
+					ArrayList arrTypes = new ArrayList();
+					// The list contains every registered type assignable to classInfo, so the
+					// class itself and all its subclasses pass.
+					foreach (XPObjectType objType in TypesPatchManager.AllTypes.Values) {
+						if (objType.TypeClassInfo.IsAssignableTo(classInfo)) 
+							arrTypes.Add(objType);
 					}
+					CriteriaOperator objType_in_XPObjectTypes = new InOperator("ObjectType", arrTypes);
+					// A row of the class that holds ObjectType, saved before it was typed, has none.
+					if (classInfo == classInfo.IdClass)
+						objType_in_XPObjectTypes = CriteriaOperator.Or(objType_in_XPObjectTypes, new NullOperator("ObjectType"));
+					crit = CriteriaOperator.And(objType_in_XPObjectTypes, crit);
 				}
 			}
 			return crit;
