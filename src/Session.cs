@@ -292,6 +292,7 @@ namespace DevExpress.Xpo {
 		/// loaded objects. Objects already in the identity map are returned as they are.
 		/// </summary>
 		public ICollection GetObjects(XPClassInfo classInfo, CriteriaOperator criteria, SortProperty[] sorting, int topSelectedRecords, CollectionCriteriaPatcher patcher, bool selectDeleted) {
+			TypesManager.EnsureIsTypedObjectValid();
 			ExpandedCriteriaHolder expanded = PersistentAliasesExpander.GetExpandedTopLevelCriteria(classInfo, criteria);
 			ArrayList members = new ArrayList();
 			CriteriaOperatorCollection properties = new CriteriaOperatorCollection();

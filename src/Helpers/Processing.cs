@@ -224,6 +224,7 @@ namespace DevExpress.Xpo.Helpers {
 		protected override void BeforeProcessObject(object theObject) {
 			this.Session.TriggerObjectSaving(theObject);
 			XPClassInfo ci = this.Session.GetClassInfo(theObject);
+			this.Session.TypesManager.EnsureIsTypedObjectValid();
 			if(ci.IsTypedObject) {
 				ci.GetMember("ObjectType").SetValue(theObject, this.Session.GetObjectType(theObject));
 			}
