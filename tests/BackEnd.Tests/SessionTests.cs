@@ -95,22 +95,28 @@ namespace BackEnd.Tests {
 		[Fact]
 		public void Job08_SubclassesInOwnAndParentTablesLoadBackAsTheirOwnClasses() {
 			Session session = new Session(layer);
+			Person person = new Person(session);
+			person.Name = "Pat";
+			person.Save();
 			Employee employee = new Employee(session);
 			employee.Name = "Eve";
 			employee.Salary = 10;
 			Manager manager = new Manager(session);
 			manager.Name = "Max";
 			manager.Reports = 3;
-			Person person = new Person(session);
-			person.Name = "Pat";
-			session.Save(new object[] { employee, manager, person });
-			Session second = new Session(layer);
+			session.Save(new object[] { employee, manager });
+			Func<Session> fresh = () => new Session(new SimpleDataLayer(new XPDictionary(), new InMemoryDataStore(data, AutoCreateOption.DatabaseAndSchema)));
+			Session second = fresh();
 			ArrayList people = new ArrayList(second.GetObjects(second.GetClassInfo<Person>(), null, new SortProperty[] { new SortProperty("Name", SortingDirection.Ascending) }, 0));
 			Assert.Equal(new ArrayList { "Eve", "Max", "Pat" }, Names(people));
 			Assert.Equal(10, ((Employee)people[0]).Salary);
 			Assert.Equal(3, Assert.IsType<Manager>(people[1]).Reports);
 			Assert.IsType<Person>(people[2]);
 			Assert.Equal(2, second.GetObjects(second.GetClassInfo<Employee>(), null, null, 0).Count);
+			Assert.Equal(new ArrayList { "Max" }, Names(second.GetObjects(second.GetClassInfo<Manager>(), null, null, 0)));
+			Assert.Null(second.GetObjectByKey(second.GetClassInfo<Manager>(), employee.Oid));
+			new Person(fresh()).Save();
+			Assert.Single(session.GetObjects(session.GetClassInfo<Person>(), CriteriaOperator.Parse("ObjectType Is Null"), null, 0));
 		}
 		[Fact]
 		public void Job09_RollbackLeavesStoreAndSessionAsBeforeAndUnitOfWorkWaitsForCommit() {
