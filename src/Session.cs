@@ -272,7 +272,7 @@ namespace DevExpress.Xpo {
 		public object GetObjectByKey(XPClassInfo classInfo, object id) {
 			object cached = Cache.loadedObjects.Get(classInfo, id);
 			if(cached != null)
-				return cached;
+				return GetClassInfo(cached).IsAssignableTo(classInfo) ? cached : null;
 			CriteriaOperator criteria = new BinaryOperator(new OperandProperty(classInfo.KeyProperty.Name), new OperandValue(id), BinaryOperatorType.Equal);
 			foreach(object theObject in GetObjects(classInfo, criteria, null, 1, null, false))
 				return theObject;
@@ -292,6 +292,7 @@ namespace DevExpress.Xpo {
 		/// loaded objects. Objects already in the identity map are returned as they are.
 		/// </summary>
 		public ICollection GetObjects(XPClassInfo classInfo, CriteriaOperator criteria, SortProperty[] sorting, int topSelectedRecords, CollectionCriteriaPatcher patcher, bool selectDeleted) {
+			TypesManager.EnsureIsTypedObjectValid();
 			ExpandedCriteriaHolder expanded = PersistentAliasesExpander.GetExpandedTopLevelCriteria(classInfo, criteria);
 			ArrayList members = new ArrayList();
 			CriteriaOperatorCollection properties = new CriteriaOperatorCollection();
