@@ -113,7 +113,7 @@ namespace DevExpress.Xpo.Metadata {
 				ValueConverter converter = Converter;
 				if (converter != null)
 					return converter.StorageType;
-				System.Type nullableUnderlyingType = Nullable.GetUnderlyingType(MemberType);
+				System.Type nullableUnderlyingType = MemberType == null ? null : Nullable.GetUnderlyingType(MemberType);
 				if (nullableUnderlyingType != null)
 					return nullableUnderlyingType;
 				return MemberType;

@@ -17,6 +17,7 @@ namespace DevExpress.Xpo.Metadata {
 			this.baseClass = baseClass;
 			this.className = className;
 			Dictionary.AddClassInfo(this);
+			InitServiceMembers();
 		}
 		public XPDataObjectClassInfo(XPDictionary dictionary, string className) : this(dictionary, null, className) {}
 		public XPDataObjectClassInfo(XPClassInfo baseClass, string className) : this(baseClass.Dictionary, baseClass, className) { }

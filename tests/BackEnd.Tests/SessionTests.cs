@@ -178,6 +178,28 @@ namespace BackEnd.Tests {
 			XPDataObject loaded = (XPDataObject)new ArrayList(second.GetObjects(pet, null, null, 0))[0];
 			Assert.Equal("Rex", name.GetValue(loaded));
 			Assert.Equal(rex.Oid, loaded.Oid);
+			document.LoadXml("<c><class type='Star'><member name='Name' type='System.String'/></class><class type='Planet'><member name='Sun' type='Star'/></class><class type='Dwarf' basetype='Planet'><member name='Moons' type='System.Int32'/></class></c>");
+			XPMemberInfo[] m = new XPMemberInfo[3];
+			for(int i = 0; i < 3; i++) {
+				XmlNode node = document.DocumentElement.ChildNodes[i];
+				m[i] = new XPDataObjectMemberInfo(new XPDataObjectClassInfo(layer.Dictionary, node), node.FirstChild);
+			}
+			XPDataObject sol = (XPDataObject)m[0].Owner.CreateNewObject(session);
+			XPDataObject earth = (XPDataObject)m[1].Owner.CreateNewObject(session);
+			XPDataObject ceres = (XPDataObject)m[2].Owner.CreateNewObject(session);
+			m[0].SetValue(sol, "Sol");
+			m[1].SetValue(earth, sol);
+			m[1].SetValue(ceres, sol);
+			m[2].SetValue(ceres, 2);
+			earth.Save();
+			ceres.Save();
+			Session third = new Session(layer);
+			ArrayList planets = new ArrayList(third.GetObjects(m[1].Owner, CriteriaOperator.Parse("Sun.Name = 'Sol'"), new SortProperty[] { new SortProperty("Oid", SortingDirection.Ascending) }, 0));
+			Assert.Same(m[2].Owner, ((XPDataObject)planets[1]).ClassInfo);
+			Assert.Equal(2, m[2].GetValue(planets[1]));
+			Assert.Same(m[1].GetValue(planets[0]), m[1].GetValue(planets[1]));
+			Assert.Equal("Sol", m[0].GetValue(m[1].GetValue(planets[0])));
+			Assert.Empty(third.GetObjects(m[1].Owner, CriteriaOperator.Parse("Sun.Name = 'Vega'"), null, 0));
 		}
 		class Site : ISite {
 			public IComponent Component { get { return null; } }
