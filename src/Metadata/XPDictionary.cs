@@ -22,9 +22,11 @@ namespace DevExpress.Xpo.Metadata {
 				ClassInfoChanged(this, new ClassInfoEventArgs(classInfo));
 		}
 		/// <summary>
-		/// Enums are stored as their underlying number; other types need no converter.
+		/// Enums, nullable or not, are stored as their underlying number; other types need no converter.
 		/// </summary>
 		public ValueConverter GetConverter(Type type) {
+			if(type != null && Nullable.GetUnderlyingType(type) != null)
+				type = Nullable.GetUnderlyingType(type);
 			if(type == null || !type.IsEnum)
 				return null;
 			ValueConverter converter = (ValueConverter)converters[type];

@@ -145,11 +145,12 @@ namespace BackEnd.Tests {
 			Assert.Equal(5, ((Account)third.GetObjectByKey(third.GetClassInfo<Account>(), account.Oid)).Balance);
 		}
 		[Fact]
-		public void Job15_EnumUtcDateAndImageMembersRoundTrip() {
+		public void Job15_EnumNullableEnumUtcDateAndImageMembersRoundTrip() {
 			Session session = new Session(layer);
 			Customer customer = NewCustomer(session, "Ann", "Oslo");
 			customer.Rating = Rating.High;
 			Product product = new Product(session);
+			product.Grade = Rating.High;
 			product.Added = new DateTime(2020, 5, 1, 12, 0, 0, DateTimeKind.Local);
 			Bitmap picture = new Bitmap(3, 2);
 			picture.SetPixel(1, 1, Color.Red);
@@ -163,6 +164,10 @@ namespace BackEnd.Tests {
 			Assert.Equal(product.Added, loaded.Added);
 			Assert.Equal(new Size(3, 2), loaded.Picture.Size);
 			Assert.Equal(Color.Red.ToArgb(), ((Bitmap)loaded.Picture).GetPixel(1, 1).ToArgb());
+			Assert.Equal(Rating.High, loaded.Grade);
+			loaded.Grade = null;
+			loaded.Save();
+			Assert.Null(((Product)new Session(layer).FindObject(typeof(Product), null)).Grade);
 		}
 		[Fact]
 		public void Job02_DynamicClassObjectsAreSavedAndLoaded() {

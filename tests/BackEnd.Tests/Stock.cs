@@ -17,6 +17,7 @@ namespace BackEnd.Tests.Shop {
 		[Aggregated] public Address Warehouse { get; set; }
 		[ValueConverter(typeof(UtcDateTimeConverter))] public DateTime Added { get; set; }
 		[ValueConverter(typeof(ImageValueConverter))] public Image Picture { get; set; }
+		public Rating? Grade { get; set; }
 		[Delayed]
 		public string Manual {
 			get { return (string)GetDelayedPropertyValue("Manual"); }
