@@ -111,10 +111,22 @@ namespace DevExpress.Xpo.Generators {
 				return new QueryOperand(pa.Node.GetColumn(pa.MappingField), pa.Node.Alias);
 			return (CriteriaOperator)result;
 		}
-		CriteriaOperator[] ProcessNested(CriteriaOperatorCollection operands) {
+		// A value compared with a member that has a converter is compared in its storage form.
+		CriteriaOperator ProcessNested(CriteriaOperator criteria, CriteriaOperator comparedWith) {
+			OperandValue value = criteria as OperandValue;
+			OperandProperty property = comparedWith as OperandProperty;
+			if(!ReferenceEquals(value, null) && !ReferenceEquals(property, null) && value.Value != null && !XPClassInfo.IsPersistentObject(value.Value)) {
+				MemberInfoCollection path = new MemberInfoCollection(ClassInfo, property.PropertyName, true, false);
+				ValueConverter converter = path.Count == 0 ? null : path[path.Count - 1].Converter;
+				if(converter != null)
+					criteria = new OperandValue(converter.ConvertToStorageType(value.Value));
+			}
+			return ProcessNested(criteria);
+		}
+		CriteriaOperator[] ProcessNested(CriteriaOperatorCollection operands, CriteriaOperator comparedWith) {
 			CriteriaOperator[] result = new CriteriaOperator[operands.Count];
 			for(int i = 0; i < result.Length; i++) {
-				result[i] = ProcessNested((CriteriaOperator)operands[i]);
+				result[i] = ProcessNested((CriteriaOperator)operands[i], comparedWith);
 			}
 			return result;
 		}
@@ -175,22 +187,23 @@ namespace DevExpress.Xpo.Generators {
 				return owner.ProcessValue(theOperand);
 			}
 			public object Visit(BetweenOperator theOperator) {
-				return new BetweenOperator(owner.ProcessNested(theOperator.TestExpression), owner.ProcessNested(theOperator.BeginExpression), owner.ProcessNested(theOperator.EndExpression));
+				return new BetweenOperator(owner.ProcessNested(theOperator.TestExpression), owner.ProcessNested(theOperator.BeginExpression, theOperator.TestExpression), owner.ProcessNested(theOperator.EndExpression, theOperator.TestExpression));
 			}
 			public object Visit(BinaryOperator theOperator) {
-				return new BinaryOperator(owner.ProcessNested(theOperator.LeftOperand), owner.ProcessNested(theOperator.RightOperand), theOperator.OperatorType);
+				bool comparison = theOperator.OperatorType <= BinaryOperatorType.GreaterOrEqual;
+				return new BinaryOperator(owner.ProcessNested(theOperator.LeftOperand, comparison ? theOperator.RightOperand : null), owner.ProcessNested(theOperator.RightOperand, comparison ? theOperator.LeftOperand : null), theOperator.OperatorType);
 			}
 			public object Visit(UnaryOperator theOperator) {
 				return new UnaryOperator(theOperator.OperatorType, owner.ProcessNested(theOperator.Operand));
 			}
 			public object Visit(InOperator theOperator) {
-				return new InOperator(owner.ProcessNested(theOperator.LeftOperand), owner.ProcessNested(theOperator.Operands));
+				return new InOperator(owner.ProcessNested(theOperator.LeftOperand), owner.ProcessNested(theOperator.Operands, theOperator.LeftOperand));
 			}
 			public object Visit(GroupOperator theOperator) {
-				return GroupOperator.Combine(theOperator.OperatorType, owner.ProcessNested(theOperator.Operands));
+				return GroupOperator.Combine(theOperator.OperatorType, owner.ProcessNested(theOperator.Operands, null));
 			}
 			public object Visit(FunctionOperator theOperator) {
-				return new FunctionOperator(theOperator.OperatorType, owner.ProcessNested(theOperator.Operands));
+				return new FunctionOperator(theOperator.OperatorType, owner.ProcessNested(theOperator.Operands, null));
 			}
 		}
 	}

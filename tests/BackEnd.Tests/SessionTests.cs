@@ -145,12 +145,13 @@ namespace BackEnd.Tests {
 			Assert.Equal(5, ((Account)third.GetObjectByKey(third.GetClassInfo<Account>(), account.Oid)).Balance);
 		}
 		[Fact]
-		public void Job15_EnumNullableEnumUtcDateAndImageMembersRoundTrip() {
+		public void Job15_ConvertedMembersRoundTripAndValuesComparedWithThemAreConverted() {
 			Session session = new Session(layer);
 			Customer customer = NewCustomer(session, "Ann", "Oslo");
 			customer.Rating = Rating.High;
 			Product product = new Product(session);
 			product.Grade = Rating.High;
+			product.Weight = 2;
 			product.Added = new DateTime(2020, 5, 1, 12, 0, 0, DateTimeKind.Local);
 			Bitmap picture = new Bitmap(3, 2);
 			picture.SetPixel(1, 1, Color.Red);
@@ -160,11 +161,13 @@ namespace BackEnd.Tests {
 			Assert.Equal(product.Added.ToUniversalTime(), data.Tables[session.GetClassInfo<Product>().TableName].Rows[0]["Added"]);
 			Session second = new Session(layer);
 			Assert.Equal(Rating.High, ((Customer)second.FindObject(typeof(Customer), null)).Rating);
-			Product loaded = (Product)second.FindObject(typeof(Product), null);
+			Product loaded = (Product)second.FindObject(typeof(Product), new BinaryOperator("Weight", 2));
 			Assert.Equal(product.Added, loaded.Added);
 			Assert.Equal(new Size(3, 2), loaded.Picture.Size);
 			Assert.Equal(Color.Red.ToArgb(), ((Bitmap)loaded.Picture).GetPixel(1, 1).ToArgb());
 			Assert.Equal(Rating.High, loaded.Grade);
+			Assert.Same(loaded, second.FindObject(typeof(Product), new InOperator("Weight", new object[] { 5, 2 })));
+			Assert.Same(loaded, second.FindObject(typeof(Product), CriteriaOperator.Parse("Weight Between (1, 3)")));
 			loaded.Grade = null;
 			loaded.Save();
 			Assert.Null(((Product)new Session(layer).FindObject(typeof(Product), null)).Grade);

@@ -18,11 +18,17 @@ namespace BackEnd.Tests.Shop {
 		[ValueConverter(typeof(UtcDateTimeConverter))] public DateTime Added { get; set; }
 		[ValueConverter(typeof(ImageValueConverter))] public Image Picture { get; set; }
 		public Rating? Grade { get; set; }
+		[ValueConverter(typeof(GramsConverter))] public int Weight { get; set; }
 		[Delayed]
 		public string Manual {
 			get { return (string)GetDelayedPropertyValue("Manual"); }
 			set { SetDelayedPropertyValue("Manual", value); }
 		}
+	}
+	public class GramsConverter : ValueConverter {
+		public override Type StorageType { get { return typeof(int); } }
+		public override object ConvertToStorageType(object value) { return (int)value * 1000; }
+		public override object ConvertFromStorageType(object value) { return (int)value / 1000; }
 	}
 	public class Person : XPBaseObject {
 		public Person(Session session) : base(session) { }
