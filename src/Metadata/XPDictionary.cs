@@ -44,8 +44,15 @@ namespace DevExpress.Xpo.Metadata {
 		}
 		public XPClassInfo GetClassInfo(Type classType) {
 			XPClassInfo result = (XPClassInfo)classInfos[classType];
-			if(result == null)
-				result = new ReflectionClassInfo(classType, this);
+			if(result == null) {
+				try {
+					result = new ReflectionClassInfo(classType, this);
+				} catch {
+					classes.Remove(classInfos[classType]);
+					classInfos.Remove(classType);
+					throw;
+				}
+			}
 			return result;
 		}
 		public XPClassInfo GetClassInfo(object theObject) {
@@ -80,7 +87,7 @@ namespace DevExpress.Xpo.Metadata {
 	}
 	/// <summary>
 	/// A class info built from a type. It registers itself before collecting its members, so a
-	/// member that refers to its own class finds it.
+	/// member that refers to its own class finds it; the dictionary drops it when its members fail.
 	/// </summary>
 	public class ReflectionClassInfo : XPClassInfo {
 		Type classType;

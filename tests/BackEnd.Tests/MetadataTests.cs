@@ -85,6 +85,7 @@ namespace BackEnd.Tests {
 			XPDictionary dictionary = new XPDictionary();
 			Assert.Throws<KeyPropertyAbsentException>(() => dictionary.GetClassInfo(typeof(NoKey)).KeyProperty);
 			Assert.Throws<DuplicateKeyPropertyException>(() => dictionary.GetClassInfo(typeof(TwoKeys)));
+			Assert.Throws<DuplicateKeyPropertyException>(() => dictionary.GetClassInfo(typeof(TwoKeys)));
 			UnableToFillRefTypeException refError = Assert.Throws<UnableToFillRefTypeException>(() => dictionary.GetClassInfo(typeof(RefToPlain)).GetRefTypes());
 			Assert.IsType<NonPersistentReferenceFoundException>(refError.InnerException);
 			Assert.Throws<PropertyMissingException>(() => dictionary.GetClassInfo(typeof(Lonely)).GetMember("Orders").GetAssociatedProperty());
