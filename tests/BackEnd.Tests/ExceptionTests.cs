@@ -1,12 +1,14 @@
 using System;
 using System.Reflection;
 using System.Runtime.Serialization;
+using DevExpress.Data.Filtering.Exceptions;
 using DevExpress.Xpo.Exceptions;
 using Xunit;
 
 namespace BackEnd.Tests {
 	public class ExceptionTests {
 		static T RoundTrip<T>(T exception) where T : Exception {
+			Assert.True(typeof(T).IsSerializable);
 			SerializationInfo info = new SerializationInfo(typeof(T), new FormatterConverter());
 			StreamingContext context = new StreamingContext(StreamingContextStates.All);
 			exception.GetObjectData(info, context);
@@ -23,6 +25,8 @@ namespace BackEnd.Tests {
 			TypeNotFoundException typeNotFound = RoundTrip(new TypeNotFoundException(42));
 			Assert.Equal(42, typeNotFound.TypeId);
 			Assert.Contains("42", typeNotFound.Message);
+			Assert.Equal("bad path", RoundTrip(new InvalidPropertyPathException("bad path")).Message);
+			Assert.Equal("bad text", RoundTrip(new CriteriaParserException("bad text")).Message);
 		}
 		[Fact]
 		public void Job16_ObjectCacheExceptionWithoutInnerExceptionNamesTypeAndKey() {
