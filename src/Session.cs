@@ -59,7 +59,13 @@ namespace DevExpress.Xpo {
 			}
 		}
 		protected static XPDictionary CreateDesignTimeDictionary(ISite site) {
-			return new XPDictionary();
+			XPDictionary dictionary = new XPDictionary();
+			System.ComponentModel.Design.ITypeDiscoveryService discovery = site == null ? null : (System.ComponentModel.Design.ITypeDiscoveryService)site.GetService(typeof(System.ComponentModel.Design.ITypeDiscoveryService));
+			if(discovery != null) {
+				foreach(Type type in discovery.GetTypes(typeof(object), false))
+					dictionary.QueryClassInfo(type);
+			}
+			return dictionary;
 		}
 		public IDataLayer DataLayer {
 			get {

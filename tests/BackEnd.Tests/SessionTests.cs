@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.ComponentModel;
+using System.ComponentModel.Design;
 using System.Data;
 using System.Drawing;
 using System.Xml;
@@ -209,17 +210,24 @@ namespace BackEnd.Tests {
 			Assert.Equal("Sol", m[0].GetValue(m[1].GetValue(planets[0])));
 			Assert.Empty(third.GetObjects(m[1].Owner, CriteriaOperator.Parse("Sun.Name = 'Vega'"), null, 0));
 		}
-		class Site : ISite {
+		class Site : ISite, ITypeDiscoveryService {
+			public Type[] Types;
 			public IComponent Component { get { return null; } }
 			public IContainer Container { get { return null; } }
 			public bool DesignMode { get { return true; } }
 			public string Name { get; set; }
-			public object GetService(Type serviceType) { return null; }
+			public object GetService(Type serviceType) { return serviceType == typeof(ITypeDiscoveryService) && Types != null ? this : null; }
+			public ICollection GetTypes(Type baseType, bool excludeGlobalTypes) { return Types; }
 		}
 		[Fact]
-		public void Job17_DesignTimeDefaultSessionBuildsItsDictionaryOnce() {
+		public void Job17_DesignTimeDefaultSessionBuildsItsDictionaryOnceFromItsSite() {
+			Assert.Empty(new DefaultSession(null).Dictionary.Classes);
+			ArrayList types = new ArrayList();
+			foreach(XPClassInfo classInfo in new DefaultSession(new Site() { Types = new Type[] { typeof(Customer), typeof(string) } }).Dictionary.Classes)
+				types.Add(classInfo.ClassType);
+			Assert.True(types.Contains(typeof(Customer)) && !types.Contains(typeof(string)));
 			DefaultSession session = new DefaultSession(new Site());
-			Assert.NotNull(session.Dictionary);
+			Assert.Empty(session.Dictionary.Classes);
 			Assert.Same(session.Dictionary, session.Dictionary);
 			Assert.Same(session.Dictionary, session.GetClassInfo<Customer>().Dictionary);
 		}
