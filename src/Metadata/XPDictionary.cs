@@ -22,9 +22,11 @@ namespace DevExpress.Xpo.Metadata {
 				ClassInfoChanged(this, new ClassInfoEventArgs(classInfo));
 		}
 		/// <summary>
-		/// Enums are stored as their underlying number; other types need no converter.
+		/// Enums, nullable or not, are stored as their underlying number; other types need no converter.
 		/// </summary>
 		public ValueConverter GetConverter(Type type) {
+			if(type != null && Nullable.GetUnderlyingType(type) != null)
+				type = Nullable.GetUnderlyingType(type);
 			if(type == null || !type.IsEnum)
 				return null;
 			ValueConverter converter = (ValueConverter)converters[type];
@@ -42,8 +44,15 @@ namespace DevExpress.Xpo.Metadata {
 		}
 		public XPClassInfo GetClassInfo(Type classType) {
 			XPClassInfo result = (XPClassInfo)classInfos[classType];
-			if(result == null)
-				result = new ReflectionClassInfo(classType, this);
+			if(result == null) {
+				try {
+					result = new ReflectionClassInfo(classType, this);
+				} catch {
+					classes.Remove(classInfos[classType]);
+					classInfos.Remove(classType);
+					throw;
+				}
+			}
 			return result;
 		}
 		public XPClassInfo GetClassInfo(object theObject) {
@@ -78,7 +87,7 @@ namespace DevExpress.Xpo.Metadata {
 	}
 	/// <summary>
 	/// A class info built from a type. It registers itself before collecting its members, so a
-	/// member that refers to its own class finds it.
+	/// member that refers to its own class finds it; the dictionary drops it when its members fail.
 	/// </summary>
 	public class ReflectionClassInfo : XPClassInfo {
 		Type classType;

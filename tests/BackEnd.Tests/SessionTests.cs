@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.ComponentModel;
+using System.ComponentModel.Design;
 using System.Data;
 using System.Drawing;
 using System.Xml;
@@ -151,11 +152,13 @@ namespace BackEnd.Tests {
 			Assert.Equal(5, ((Account)third.GetObjectByKey(third.GetClassInfo<Account>(), account.Oid)).Balance);
 		}
 		[Fact]
-		public void Job15_EnumUtcDateAndImageMembersRoundTrip() {
+		public void Job15_ConvertedMembersRoundTripAndValuesComparedWithThemAreConverted() {
 			Session session = new Session(layer);
 			Customer customer = NewCustomer(session, "Ann", "Oslo");
 			customer.Rating = Rating.High;
 			Product product = new Product(session);
+			product.Grade = Rating.High;
+			product.Weight = 2;
 			product.Added = new DateTime(2020, 5, 1, 12, 0, 0, DateTimeKind.Local);
 			Bitmap picture = new Bitmap(3, 2);
 			picture.SetPixel(1, 1, Color.Red);
@@ -165,10 +168,16 @@ namespace BackEnd.Tests {
 			Assert.Equal(product.Added.ToUniversalTime(), data.Tables[session.GetClassInfo<Product>().TableName].Rows[0]["Added"]);
 			Session second = new Session(layer);
 			Assert.Equal(Rating.High, ((Customer)second.FindObject(typeof(Customer), null)).Rating);
-			Product loaded = (Product)second.FindObject(typeof(Product), null);
+			Product loaded = (Product)second.FindObject(typeof(Product), new BinaryOperator("Weight", 2));
 			Assert.Equal(product.Added, loaded.Added);
 			Assert.Equal(new Size(3, 2), loaded.Picture.Size);
 			Assert.Equal(Color.Red.ToArgb(), ((Bitmap)loaded.Picture).GetPixel(1, 1).ToArgb());
+			Assert.Equal(Rating.High, loaded.Grade);
+			Assert.Same(loaded, second.FindObject(typeof(Product), new InOperator("Weight", new object[] { 5, 2 })));
+			Assert.Same(loaded, second.FindObject(typeof(Product), CriteriaOperator.Parse("Weight Between (1, 3)")));
+			loaded.Grade = null;
+			loaded.Save();
+			Assert.Null(((Product)new Session(layer).FindObject(typeof(Product), null)).Grade);
 		}
 		[Fact]
 		public void Job02_DynamicClassObjectsAreSavedAndLoaded() {
@@ -184,18 +193,47 @@ namespace BackEnd.Tests {
 			XPDataObject loaded = (XPDataObject)new ArrayList(second.GetObjects(pet, null, null, 0))[0];
 			Assert.Equal("Rex", name.GetValue(loaded));
 			Assert.Equal(rex.Oid, loaded.Oid);
+			document.LoadXml("<c><class type='Star'><member name='Name' type='System.String'/></class><class type='Planet'><member name='Sun' type='Star'/></class><class type='Dwarf' basetype='Planet'><member name='Moons' type='System.Int32'/></class></c>");
+			XPMemberInfo[] m = new XPMemberInfo[3];
+			for(int i = 0; i < 3; i++) {
+				XmlNode node = document.DocumentElement.ChildNodes[i];
+				m[i] = new XPDataObjectMemberInfo(new XPDataObjectClassInfo(layer.Dictionary, node), node.FirstChild);
+			}
+			XPDataObject sol = (XPDataObject)m[0].Owner.CreateNewObject(session);
+			XPDataObject earth = (XPDataObject)m[1].Owner.CreateNewObject(session);
+			XPDataObject ceres = (XPDataObject)m[2].Owner.CreateNewObject(session);
+			m[0].SetValue(sol, "Sol");
+			m[1].SetValue(earth, sol);
+			m[1].SetValue(ceres, sol);
+			m[2].SetValue(ceres, 2);
+			earth.Save();
+			ceres.Save();
+			Session third = new Session(layer);
+			ArrayList planets = new ArrayList(third.GetObjects(m[1].Owner, CriteriaOperator.Parse("Sun.Name = 'Sol'"), new SortProperty[] { new SortProperty("Oid", SortingDirection.Ascending) }, 0));
+			Assert.Same(m[2].Owner, ((XPDataObject)planets[1]).ClassInfo);
+			Assert.Equal(2, m[2].GetValue(planets[1]));
+			Assert.Same(m[1].GetValue(planets[0]), m[1].GetValue(planets[1]));
+			Assert.Equal("Sol", m[0].GetValue(m[1].GetValue(planets[0])));
+			Assert.Empty(third.GetObjects(m[1].Owner, CriteriaOperator.Parse("Sun.Name = 'Vega'"), null, 0));
 		}
-		class Site : ISite {
+		class Site : ISite, ITypeDiscoveryService {
+			public Type[] Types;
 			public IComponent Component { get { return null; } }
 			public IContainer Container { get { return null; } }
 			public bool DesignMode { get { return true; } }
 			public string Name { get; set; }
-			public object GetService(Type serviceType) { return null; }
+			public object GetService(Type serviceType) { return serviceType == typeof(ITypeDiscoveryService) && Types != null ? this : null; }
+			public ICollection GetTypes(Type baseType, bool excludeGlobalTypes) { return Types; }
 		}
 		[Fact]
-		public void Job17_DesignTimeDefaultSessionBuildsItsDictionaryOnce() {
+		public void Job17_DesignTimeDefaultSessionBuildsItsDictionaryOnceFromItsSite() {
+			Assert.Empty(new DefaultSession(null).Dictionary.Classes);
+			ArrayList types = new ArrayList();
+			foreach(XPClassInfo classInfo in new DefaultSession(new Site() { Types = new Type[] { typeof(Customer), typeof(string) } }).Dictionary.Classes)
+				types.Add(classInfo.ClassType);
+			Assert.True(types.Contains(typeof(Customer)) && !types.Contains(typeof(string)));
 			DefaultSession session = new DefaultSession(new Site());
-			Assert.NotNull(session.Dictionary);
+			Assert.Empty(session.Dictionary.Classes);
 			Assert.Same(session.Dictionary, session.Dictionary);
 			Assert.Same(session.Dictionary, session.GetClassInfo<Customer>().Dictionary);
 		}
