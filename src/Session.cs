@@ -8,6 +8,7 @@
 using System;
 using System.Collections;
 using System.ComponentModel;
+using System.ComponentModel.Design;
 using System.Data;
 using DevExpress.Data.Filtering;
 using DevExpress.Data.Filtering.Helpers;
@@ -60,7 +61,7 @@ namespace DevExpress.Xpo {
 		}
 		protected static XPDictionary CreateDesignTimeDictionary(ISite site) {
 			XPDictionary dictionary = new XPDictionary();
-			System.ComponentModel.Design.ITypeDiscoveryService discovery = site == null ? null : (System.ComponentModel.Design.ITypeDiscoveryService)site.GetService(typeof(System.ComponentModel.Design.ITypeDiscoveryService));
+			ITypeDiscoveryService discovery = site == null ? null : (ITypeDiscoveryService)site.GetService(typeof(ITypeDiscoveryService));
 			if(discovery != null) {
 				foreach(Type type in discovery.GetTypes(typeof(object), false))
 					dictionary.QueryClassInfo(type);
