@@ -380,6 +380,11 @@ namespace DevExpress.Xpo.Helpers {
 		protected override void ProcessObjectsMember(object theObject, XPMemberInfo m) { 
 		}
 		protected override void ProcessCollectionsMember(XPBaseCollection collection) {
+			if(!(collection.Helper is XPRefCollectionHelperManyToMany))
+				return;
+			foreach(object theObject in new ArrayList(collection))
+				collection.BaseRemove(theObject);
+			collection.Helper.Save();
 		}
 		protected override ArrayList ProcessCollectedObjects() {
 			ArrayList forDelete = new ArrayList();

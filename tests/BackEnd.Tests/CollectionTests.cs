@@ -84,6 +84,9 @@ namespace BackEnd.Tests {
 			Assert.Empty(reloadedFirst.Authors);
 			Assert.Equal(author.Oid, reloadedSecond.Authors[0].Oid);
 			Assert.Single(reloadedSecond.Authors[0].Books);
+			second.Delete();
+			Assert.Empty(author.Books);
+			Assert.Empty(((Author)new Session(layer).GetObjectByKey(session.GetClassInfo<Author>(), author.Oid)).Books);
 		}
 		[Fact]
 		public void Job09_InTransactionCollectionSeesPendingSavesAndNotPendingDeletes() {
