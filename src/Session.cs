@@ -271,7 +271,7 @@ namespace DevExpress.Xpo {
 		#region Loading
 		public object GetObjectByKey(XPClassInfo classInfo, object id) {
 			object cached = Cache.loadedObjects.Get(classInfo, id);
-			if(cached != null)
+			if(cached != null && !(classInfo.IsGCRecordObject && classInfo.GetMember(GCRecordField.StaticName).GetValue(cached) != null))
 				return cached;
 			CriteriaOperator criteria = new BinaryOperator(new OperandProperty(classInfo.KeyProperty.Name), new OperandValue(id), BinaryOperatorType.Equal);
 			foreach(object theObject in GetObjects(classInfo, criteria, null, 1, null, false))

@@ -31,6 +31,7 @@ namespace BackEnd.Tests {
 			article.Delete();
 			Assert.Equal(2, Rows());
 			Assert.NotNull(session.GetClassInfo<Article>().GetMember("GCRecord").GetValue(article));
+			Assert.Null(session.GetObjectByKey(session.GetClassInfo<Article>(), article.Oid));
 			Session second = new Session(session.DataLayer);
 			Assert.Single(second.GetObjects(second.GetClassInfo<Article>(), null, null, 0));
 			Assert.Null(second.FindObject(typeof(Article), CriteriaOperator.Parse("Title = 'Old'")));
