@@ -143,8 +143,10 @@ namespace DevExpress.Xpo.Helpers {
                     continue;
                 }
                 CriteriaOperator deleted = new UnaryOperator(UnaryOperatorType.Not, new NullOperator(GCRecordField.StaticName));
-                foreach(object[] row in Select(classInfo, deleted, classInfo.KeyProperty)) {
-                    PurgerObjectRecord record = new PurgerObjectRecord(this, classInfo, row[0]);
+                XPMemberInfo objectType = classInfo.GetMember("ObjectType");
+                foreach(object[] row in Select(classInfo, deleted, objectType == null ? new XPMemberInfo[] { classInfo.KeyProperty } : new XPMemberInfo[] { classInfo.KeyProperty, objectType })) {
+                    XPClassInfo rowClass = objectType == null || row[1] == null || row[1] == DBNull.Value ? classInfo : session.TypesManager.GetObjectType(Convert.ToInt32(row[1])).TypeClassInfo;
+                    PurgerObjectRecord record = new PurgerObjectRecord(this, rowClass, row[0]);
                     records[record.GetUid()] = record;
                 }
             }

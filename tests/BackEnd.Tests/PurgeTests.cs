@@ -26,18 +26,22 @@ namespace BackEnd.Tests {
 		}
 		[Fact]
 		public void Job06_DeferredDeletionMarksTheRowAndPurgeRemovesIt() {
+			Feature feature = new Feature(session);
+			feature.Save();
 			Article article = NewArticle("Old");
 			NewArticle("Kept");
 			article.Delete();
-			Assert.Equal(2, Rows());
+			feature.Delete();
+			Assert.Equal(3, Rows());
 			Assert.NotNull(session.GetClassInfo<Article>().GetMember("GCRecord").GetValue(article));
 			Assert.Null(session.GetObjectByKey(session.GetClassInfo<Article>(), article.Oid));
 			Session second = new Session(session.DataLayer);
 			Assert.Single(second.GetObjects(second.GetClassInfo<Article>(), null, null, 0));
 			Assert.Null(second.FindObject(typeof(Article), CriteriaOperator.Parse("Title = 'Old'")));
 			PurgeResult result = new Purger(session).Purge();
-			Assert.Equal(1, result.Purged);
+			Assert.Equal(2, result.Purged);
 			Assert.Equal(1, Rows());
+			Assert.Empty(data.Tables[session.GetClassInfo<Feature>().TableName].Rows);
 		}
 		[Fact]
 		public void PurgeKeepsWhatLiveObjectsReferToAndDeletesGroupsThatOnlyReferToEachOther() {

@@ -54,6 +54,10 @@ namespace BackEnd.Tests.Shop {
 		public string Title { get; set; }
 		public Article Previous { get; set; }
 	}
+	public class Feature : Article {
+		public Feature(Session session) : base(session) { }
+		public string Topic { get; set; }
+	}
 	public class Comment : XPBaseObject {
 		public Comment(Session session) : base(session) { }
 		[Key(true)] public int Oid { get; set; }
