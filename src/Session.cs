@@ -191,7 +191,7 @@ namespace DevExpress.Xpo {
 		ArrayList GetReferencesTo(object theObject) {
 			ArrayList result = new ArrayList();
 			XPClassInfo ci = GetClassInfo(theObject);
-			foreach(XPClassInfo owner in new ArrayList(Dictionary.Classes)) {
+			foreach(XPClassInfo owner in GetStoredClasses()) {
 				if(!owner.IsPersistent)
 					continue;
 				foreach(XPMemberInfo member in owner.OwnMembers) {
@@ -200,6 +200,18 @@ namespace DevExpress.Xpo {
 				}
 			}
 			return result;
+		}
+		/// <summary>
+		/// The classes the dictionary has met and those whose objects the store holds, as its
+		/// stored types name them.
+		/// </summary>
+		internal ArrayList GetStoredClasses() {
+			ArrayList classes = new ArrayList(Dictionary.Classes);
+			foreach(XPObjectType type in TypesManager.AllTypes.Values) {
+				if(!classes.Contains(type.TypeClassInfo))
+					classes.Add(type.TypeClassInfo);
+			}
+			return classes;
 		}
 		void ClearLoadedReferences(object theObject) {
 			foreach(XPMemberInfo member in GetReferencesTo(theObject)) {

@@ -187,7 +187,9 @@ namespace DevExpress.Xpo.Helpers {
         /// </summary>
         public PurgeResult Purge() {
             PurgeResult result = new PurgeResult();
-            ArrayList classes = new ArrayList(session.Dictionary.Classes);
+            records.Clear();
+            referencedByLive.Clear();
+            ArrayList classes = session.GetStoredClasses();
             ReadDeletedObjects(classes);
             ReadReferences(classes);
             Hashtable kept = new Hashtable();

@@ -38,10 +38,11 @@ namespace BackEnd.Tests {
 			Session second = new Session(session.DataLayer);
 			Assert.Single(second.GetObjects(second.GetClassInfo<Article>(), null, null, 0));
 			Assert.Null(second.FindObject(typeof(Article), CriteriaOperator.Parse("Title = 'Old'")));
-			PurgeResult result = new Purger(session).Purge();
-			Assert.Equal(2, result.Purged);
+			Purger purger = new Purger(new Session(new SimpleDataLayer(new XPDictionary(), new InMemoryDataStore(data, AutoCreateOption.DatabaseAndSchema))));
+			Assert.Equal(2, purger.Purge().Purged);
 			Assert.Equal(1, Rows());
 			Assert.Empty(data.Tables[session.GetClassInfo<Feature>().TableName].Rows);
+			Assert.Equal(0, purger.Purge().Processed);
 		}
 		[Fact]
 		public void PurgeKeepsWhatLiveObjectsReferToAndDeletesGroupsThatOnlyReferToEachOther() {

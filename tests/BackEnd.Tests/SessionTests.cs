@@ -91,6 +91,15 @@ namespace BackEnd.Tests {
 			Assert.Empty(second.GetObjects(second.GetClassInfo<Customer>(), null, null, 0));
 			Assert.Null(((Order)second.FindObject(typeof(Order), null)).Customer);
 			Assert.True(session.IsNewObject(customer));
+			Session fresh = new Session(new SimpleDataLayer(new XPDictionary(), new InMemoryDataStore(data, AutoCreateOption.DatabaseAndSchema)));
+			Customer bob = NewCustomer(fresh, "Bob", "Rome");
+			bob.Save();
+			Product product = new Product(second);
+			product.Supplier = (Customer)second.FindObject(typeof(Customer), null);
+			product.Save();
+			Assert.Same(product, second.FindObject(typeof(Product), null));
+			bob.Delete();
+			Assert.Equal(DBNull.Value, data.Tables[second.GetClassInfo<Product>().TableName].Rows[0]["Supplier"]);
 		}
 		[Fact]
 		public void Job08_SubclassesInOwnAndParentTablesLoadBackAsTheirOwnClasses() {
