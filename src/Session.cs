@@ -198,6 +198,8 @@ namespace DevExpress.Xpo {
 		ArrayList GetReferencesTo(object theObject) {
 			ArrayList result = new ArrayList();
 			XPClassInfo ci = GetClassInfo(theObject);
+			// The stored types bring every class whose objects are stored into the dictionary.
+			TypesManager.EnsureIsTypedObjectValid();
 			foreach(XPClassInfo owner in new ArrayList(Dictionary.Classes)) {
 				if(!owner.IsPersistent)
 					continue;
@@ -278,7 +280,7 @@ namespace DevExpress.Xpo {
 		#region Loading
 		public object GetObjectByKey(XPClassInfo classInfo, object id) {
 			object cached = Cache.loadedObjects.Get(classInfo, id);
-			if(cached != null)
+			if(cached != null && !(classInfo.IsGCRecordObject && classInfo.GetMember(GCRecordField.StaticName).GetValue(cached) != null))
 				return GetClassInfo(cached).IsAssignableTo(classInfo) ? cached : null;
 			CriteriaOperator criteria = new BinaryOperator(new OperandProperty(classInfo.KeyProperty.Name), new OperandValue(id), BinaryOperatorType.Equal);
 			foreach(object theObject in GetObjects(classInfo, criteria, null, 1, null, false))

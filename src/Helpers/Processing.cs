@@ -224,9 +224,10 @@ namespace DevExpress.Xpo.Helpers {
 		protected override void BeforeProcessObject(object theObject) {
 			this.Session.TriggerObjectSaving(theObject);
 			XPClassInfo ci = this.Session.GetClassInfo(theObject);
-			this.Session.TypesManager.EnsureIsTypedObjectValid();
+			// The type is stored for every saved class, so that a new program meets them all.
+			XPObjectType objectType = this.Session.GetObjectType(theObject);
 			if(ci.IsTypedObject) {
-				ci.GetMember("ObjectType").SetValue(theObject, this.Session.GetObjectType(theObject));
+				ci.GetMember("ObjectType").SetValue(theObject, objectType);
 			}
 			this.Session.Cache.savedInTransaction.Add(theObject);
 		}
@@ -381,6 +382,11 @@ namespace DevExpress.Xpo.Helpers {
 		protected override void ProcessObjectsMember(object theObject, XPMemberInfo m) { 
 		}
 		protected override void ProcessCollectionsMember(XPBaseCollection collection) {
+			if(!(collection.Helper is XPRefCollectionHelperManyToMany))
+				return;
+			foreach(object theObject in new ArrayList(collection))
+				collection.BaseRemove(theObject);
+			collection.Helper.Save();
 		}
 		protected override ArrayList ProcessCollectedObjects() {
 			ArrayList forDelete = new ArrayList();

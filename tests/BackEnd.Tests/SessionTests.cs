@@ -92,6 +92,12 @@ namespace BackEnd.Tests {
 			Assert.Empty(second.GetObjects(second.GetClassInfo<Customer>(), null, null, 0));
 			Assert.Null(((Order)second.FindObject(typeof(Order), null)).Customer);
 			Assert.True(session.IsNewObject(customer));
+			Product product = new Product(second);
+			product.Supplier = NewCustomer(second, "Bob", "Rome");
+			product.Save();
+			Session fresh = new Session(new SimpleDataLayer(new XPDictionary(), new InMemoryDataStore(data, AutoCreateOption.DatabaseAndSchema)));
+			((Customer)fresh.FindObject(typeof(Customer), null)).Delete();
+			Assert.Equal(DBNull.Value, data.Tables[second.GetClassInfo<Product>().TableName].Rows[0]["Supplier"]);
 		}
 		[Fact]
 		public void Job08_SubclassesInOwnAndParentTablesLoadBackAsTheirOwnClasses() {
