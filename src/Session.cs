@@ -195,18 +195,26 @@ namespace DevExpress.Xpo {
 			} else
 				Processing.Process(this, ref processingDelete, theObject);
 		}
-		ArrayList GetReferencesTo(object theObject) {
+		internal ArrayList GetReferenceMembers() {
 			ArrayList result = new ArrayList();
-			XPClassInfo ci = GetClassInfo(theObject);
 			// The stored types bring every class whose objects are stored into the dictionary.
 			TypesManager.EnsureIsTypedObjectValid();
 			foreach(XPClassInfo owner in new ArrayList(Dictionary.Classes)) {
 				if(!owner.IsPersistent)
 					continue;
 				foreach(XPMemberInfo member in owner.OwnMembers) {
-					if(member.IsPersistent && member.ReferenceType != null && !(member is ServiceField) && ci.IsAssignableTo(member.ReferenceType))
+					if(member.IsPersistent && member.ReferenceType != null && !(member is ServiceField))
 						result.Add(member);
 				}
+			}
+			return result;
+		}
+		ArrayList GetReferencesTo(object theObject) {
+			ArrayList result = new ArrayList();
+			XPClassInfo ci = GetClassInfo(theObject);
+			foreach(XPMemberInfo member in GetReferenceMembers()) {
+				if(ci.IsAssignableTo(member.ReferenceType))
+					result.Add(member);
 			}
 			return result;
 		}
@@ -282,10 +290,12 @@ namespace DevExpress.Xpo {
 			object cached = Cache.loadedObjects.Get(classInfo, id);
 			if(cached != null && !(classInfo.IsGCRecordObject && classInfo.GetMember(GCRecordField.StaticName).GetValue(cached) != null))
 				return GetClassInfo(cached).IsAssignableTo(classInfo) ? cached : null;
-			CriteriaOperator criteria = new BinaryOperator(new OperandProperty(classInfo.KeyProperty.Name), new OperandValue(id), BinaryOperatorType.Equal);
-			foreach(object theObject in GetObjects(classInfo, criteria, null, 1, null, false))
+			foreach(object theObject in GetObjects(classInfo, GetKeyCriteria(classInfo, id), null, 1, null, false))
 				return theObject;
 			return null;
+		}
+		static CriteriaOperator GetKeyCriteria(XPClassInfo classInfo, object id) {
+			return new BinaryOperator(new OperandProperty(classInfo.KeyProperty.Name), new OperandValue(id), BinaryOperatorType.Equal);
 		}
 		public object FindObject(Type classType, CriteriaOperator criteria) {
 			foreach(object theObject in GetObjects(GetClassInfo(classType), criteria, null, 1, null, false))
@@ -304,21 +314,16 @@ namespace DevExpress.Xpo {
 			TypesManager.EnsureIsTypedObjectValid();
 			ExpandedCriteriaHolder expanded = PersistentAliasesExpander.GetExpandedTopLevelCriteria(classInfo, criteria);
 			ArrayList members = new ArrayList();
-			CriteriaOperatorCollection properties = new CriteriaOperatorCollection();
 			foreach(XPMemberInfo member in classInfo.PersistentProperties) {
-				if(member.IsDelayed)
-					continue;
-				members.Add(member);
-				properties.Add(new OperandProperty(member.Name));
+				if(!member.IsDelayed)
+					members.Add(member);
 			}
 			if(patcher == null)
 				patcher = new CollectionCriteriaPatcher(selectDeleted, TypesManager);
-			SelectStatement select = ClientSelectSqlGenerator.GenerateSelect(classInfo, expanded.ExpandedCriteria, properties,
-				new SortingCollection(null, sorting == null ? new SortProperty[0] : sorting), null, null, patcher, expanded.RequiresPostProcessing ? 0 : topSelectedRecords);
-			UpdateSchema(classInfo);
 			ArrayList result = new ArrayList();
 			ExpressionEvaluator evaluator = expanded.RequiresPostProcessing ? new ExpressionEvaluator(classInfo.GetEvaluatorContextDescriptor(), criteria) : null;
-			foreach(object[] row in DataLayer.SelectData(select).ResultSet[0].Rows) {
+			foreach(object[] row in SelectRows(classInfo, expanded.ExpandedCriteria, members, new SortingCollection(null, sorting == null ? new SortProperty[0] : sorting),
+				patcher, expanded.RequiresPostProcessing ? 0 : topSelectedRecords)) {
 				object theObject = GetLoadedObject(classInfo, members, row);
 				if(evaluator != null && !evaluator.Fit(theObject))
 					continue;
@@ -327,6 +332,14 @@ namespace DevExpress.Xpo {
 					break;
 			}
 			return result;
+		}
+		internal object[][] SelectRows(XPClassInfo classInfo, CriteriaOperator criteria, ICollection members, SortingCollection sorting, CollectionCriteriaPatcher patcher, int topSelectedRecords) {
+			CriteriaOperatorCollection properties = new CriteriaOperatorCollection();
+			foreach(XPMemberInfo member in members)
+				properties.Add(new OperandProperty(member.Name));
+			SelectStatement select = ClientSelectSqlGenerator.GenerateSelect(classInfo, criteria, properties, sorting, null, null, patcher, topSelectedRecords);
+			UpdateSchema(classInfo);
+			return DataLayer.SelectData(select).ResultSet[0].Rows;
 		}
 		/// <summary>
 		/// The object of a row: from the identity map, or loaded as the class its ObjectType names,
@@ -385,11 +398,7 @@ namespace DevExpress.Xpo {
 		/// </summary>
 		internal object LoadDelayedValue(object theObject, XPMemberInfo member) {
 			XPClassInfo ci = GetClassInfo(theObject);
-			CriteriaOperatorCollection properties = new CriteriaOperatorCollection();
-			properties.Add(new OperandProperty(member.Name));
-			CriteriaOperator criteria = new BinaryOperator(new OperandProperty(ci.KeyProperty.Name), new OperandValue(ci.GetId(theObject)), BinaryOperatorType.Equal);
-			SelectStatement select = ClientSelectSqlGenerator.GenerateSelect(ci, criteria, properties, null, null, null, null, 1);
-			foreach(object[] row in DataLayer.SelectData(select).ResultSet[0].Rows)
+			foreach(object[] row in SelectRows(ci, GetKeyCriteria(ci, ci.GetId(theObject)), new XPMemberInfo[] { member }, null, null, 1))
 				return ConvertFromStorage(member, row[0] == DBNull.Value ? null : row[0]);
 			return null;
 		}

@@ -125,15 +125,6 @@ namespace DevExpress.Xpo.Helpers {
         public Purger(Session session) {
             this.session = session;
         }
-        ArrayList Select(XPClassInfo classInfo, CriteriaOperator criteria, params XPMemberInfo[] members) {
-            CriteriaOperatorCollection properties = new CriteriaOperatorCollection();
-            foreach(XPMemberInfo member in members) {
-                properties.Add(new OperandProperty(member.Name));
-            }
-            session.UpdateSchema(classInfo);
-            SelectStatement select = ClientSelectSqlGenerator.GenerateSelect(classInfo, criteria, properties, null, null, null, null, 0);
-            return new ArrayList(session.DataLayer.SelectData(select).ResultSet[0].Rows);
-        }
         PurgerObjectRecord GetRecord(XPClassInfo classInfo, object key) {
             return (PurgerObjectRecord)records[new PurgerObjectUid(classInfo, key)];
         }
@@ -144,38 +135,34 @@ namespace DevExpress.Xpo.Helpers {
                 }
                 CriteriaOperator deleted = new UnaryOperator(UnaryOperatorType.Not, new NullOperator(GCRecordField.StaticName));
                 XPMemberInfo objectType = classInfo.GetMember("ObjectType");
-                foreach(object[] row in Select(classInfo, deleted, objectType == null ? new XPMemberInfo[] { classInfo.KeyProperty } : new XPMemberInfo[] { classInfo.KeyProperty, objectType })) {
+                foreach(object[] row in session.SelectRows(classInfo, deleted, objectType == null ? new XPMemberInfo[] { classInfo.KeyProperty } : new XPMemberInfo[] { classInfo.KeyProperty, objectType }, null, null, 0)) {
                     XPClassInfo rowClass = objectType == null || row[1] == null || row[1] == DBNull.Value ? classInfo : session.TypesManager.GetObjectType(Convert.ToInt32(row[1])).TypeClassInfo;
                     PurgerObjectRecord record = new PurgerObjectRecord(this, rowClass, row[0]);
                     records[record.GetUid()] = record;
                 }
             }
         }
-        void ReadReferences(ArrayList classes) {
-            foreach(XPClassInfo classInfo in classes) {
-                if(!classInfo.IsPersistent) {
+        void ReadReferences() {
+            foreach(XPMemberInfo member in session.GetReferenceMembers()) {
+                if(!member.ReferenceType.IsGCRecordObject) {
                     continue;
                 }
+                XPClassInfo classInfo = member.Owner;
                 XPMemberInfo gcRecord = classInfo.GetMember(GCRecordField.StaticName);
-                foreach(XPMemberInfo member in classInfo.OwnMembers) {
-                    if(!member.IsPersistent || member.ReferenceType == null || !member.ReferenceType.IsGCRecordObject) {
+                XPMemberInfo[] members = gcRecord == null ? new XPMemberInfo[] { classInfo.KeyProperty, member } : new XPMemberInfo[] { classInfo.KeyProperty, member, gcRecord };
+                foreach(object[] row in session.SelectRows(classInfo, new UnaryOperator(UnaryOperatorType.Not, new NullOperator(member.Name)), members, null, null, 0)) {
+                    PurgerObjectRecord target = GetRecord(member.ReferenceType, row[1]);
+                    if(target == null) {
                         continue;
                     }
-                    XPMemberInfo[] members = gcRecord == null ? new XPMemberInfo[] { classInfo.KeyProperty, member } : new XPMemberInfo[] { classInfo.KeyProperty, member, gcRecord };
-                    foreach(object[] row in Select(classInfo, new UnaryOperator(UnaryOperatorType.Not, new NullOperator(member.Name)), members)) {
-                        PurgerObjectRecord target = GetRecord(member.ReferenceType, row[1]);
-                        if(target == null) {
-                            continue;
+                    PurgerObjectRecord source = gcRecord == null || row[2] == null || row[2] == DBNull.Value ? null : GetRecord(classInfo, row[0]);
+                    if(source == null) {
+                        if(!referencedByLive.Contains(target)) {
+                            referencedByLive.Add(target);
                         }
-                        PurgerObjectRecord source = gcRecord == null || row[2] == null || row[2] == DBNull.Value ? null : GetRecord(classInfo, row[0]);
-                        if(source == null) {
-                            if(!referencedByLive.Contains(target)) {
-                                referencedByLive.Add(target);
-                            }
-                        } else {
-                            source.ReferencedObjects.Add(target);
-                            target.ReferredByObjects.Add(source);
-                        }
+                    } else {
+                        source.ReferencedObjects.Add(target);
+                        target.ReferredByObjects.Add(source);
                     }
                 }
             }
@@ -192,7 +179,7 @@ namespace DevExpress.Xpo.Helpers {
             session.TypesManager.EnsureIsTypedObjectValid();
             ArrayList classes = new ArrayList(session.Dictionary.Classes);
             ReadDeletedObjects(classes);
-            ReadReferences(classes);
+            ReadReferences();
             Hashtable kept = new Hashtable();
             Stack toKeep = new Stack(referencedByLive);
             while(toKeep.Count > 0) {
