@@ -10,10 +10,9 @@ using System;
 using System.Collections;
 using System.Globalization;
 using System.Numerics;
-using DevExpress.Xpo.DB;
 
 namespace DevExpress.Data.Filtering.Helpers {
-	public class ExpressionEvaluator : IClientCriteriaVisitor, IQueryCriteriaVisitor {
+	public class ExpressionEvaluator : IClientCriteriaVisitor {
 		const string UpStep = "^.";
 		EvaluatorContextDescriptor descriptor;
 		CriteriaOperator criteria;
@@ -327,14 +326,6 @@ namespace DevExpress.Data.Filtering.Helpers {
 			} finally {
 				contexts = outerContexts;
 			}
-		}
-		#endregion
-		#region IQueryCriteriaVisitor Members
-		object IQueryCriteriaVisitor.Visit(QueryOperand theOperand) {
-			throw new InvalidOperationException("A query operand cannot be evaluated; turn it into a property path first.");
-		}
-		object IQueryCriteriaVisitor.Visit(QuerySubQueryContainer theOperand) {
-			throw new InvalidOperationException("A sub-query cannot be evaluated; turn it into an aggregate operand first.");
 		}
 		#endregion
 	}
