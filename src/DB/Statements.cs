@@ -29,10 +29,9 @@ namespace DevExpress.Xpo.DB {
 			this.alias = alias;
 			this.type = type;
 		}
-		public DBTable Table { get { return table; } }
 		public string TableName { get { return table.Name; } }
 		public string Alias { get { return alias; } set { alias = value; } }
-		public JoinType Type { get { return type; } set { type = value; } }
+		public JoinType Type { get { return type; } }
 		public CriteriaOperator Condition { get { return condition; } set { condition = value; } }
 		public JoinNodeCollection SubNodes { get { return subNodes; } }
 		/// <summary>

@@ -40,8 +40,6 @@ namespace DevExpress.Data.Filtering {
 	public class CriteriaOperatorCollection : ArrayList {
 		public CriteriaOperatorCollection() {
 		}
-		public CriteriaOperatorCollection(ICollection operands) : base(operands) {
-		}
 	}
 	public class OperandValue : CriteriaOperator {
 		object value;

@@ -19,9 +19,6 @@ namespace DevExpress.Data.Filtering.Helpers {
 			this.Descriptor = descriptor;
 			this.Source = source;
 		}
-		public object GetPropertyValue(string propertyPath) {
-			return Descriptor.GetPropertyValue(Source, propertyPath);
-		}
 	}
 	public class CollectionContexts : IEnumerable {
 		EvaluatorContextDescriptor descriptor;
