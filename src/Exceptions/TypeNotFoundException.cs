@@ -407,7 +407,7 @@ namespace DevExpress.Xpo.Exceptions {
 		public SameTableNameException(DevExpress.Xpo.Metadata.XPClassInfo firstClass, DevExpress.Xpo.Metadata.XPClassInfo secondClass) : base(Res.GetString("Metadata_SameTableName", firstClass.FullName, secondClass.FullName)) {}
 	}
 	/// <summary>
-	/// The common base of the errors that carry a message given by the code that throws them.
+	/// An error that carries only the message it is given.
 	/// </summary>
 	[Serializable]
 	public class DXCustomException : Exception {
