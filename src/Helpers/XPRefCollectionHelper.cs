@@ -49,17 +49,17 @@ namespace DevExpress.Xpo.Helpers {
 		}
 		public abstract void ClearChangesCache();
 		public abstract void Save();
-		void Hook(object theObject) {
+		int HookAndAdd(object theObject) {
 			if(changeHandler != null)
 				ObjectRecord.AddChangeHandler(ObjectRecord.GetObjectRecord(theObject), changeHandler);
+			return ObjList.Add(theObject);
 		}
 		void Unhook(object theObject) {
 			if(changeHandler != null)
 				ObjectRecord.RemoveChangeHandler(ObjectRecord.GetObjectRecord(theObject), changeHandler);
 		}
 		public virtual int Add(object newObject) {
-			Hook(newObject);
-			return ObjList.Add(newObject);
+			return HookAndAdd(newObject);
 		}
 		public virtual void Remove(object theObject) {
 			int index = ObjList.IndexOf(theObject);
@@ -75,8 +75,7 @@ namespace DevExpress.Xpo.Helpers {
 			loaded = false;
 		}
 		public virtual int InternalAddObject(object newObject) {
-			Hook(newObject);
-			return ObjList.Add(newObject);
+			return HookAndAdd(newObject);
 		}
 	}
 	/// <summary>
