@@ -117,7 +117,7 @@ namespace DevExpress.Xpo {
 				objects.Remove(theObject);
 			ArrayList result = Fit(objects, classInfo, filter, false);
 			if(Sorting.Count > 0)
-				result.Sort(XPCollectionCompare.CreateComparer(Sorting, caseSensitive, GetSortingDescriptors(classInfo)));
+				Sort(result, classInfo);
 			return result;
 		}
 		void AddPending(ArrayList objects, XPClassInfo classInfo, ICollection pending) {
@@ -149,7 +149,7 @@ namespace DevExpress.Xpo {
 				if(sorting.Count > 0) {
 					ArrayList objects = new ArrayList(Helper.ObjList);
 					try {
-						objects.Sort(XPCollectionCompare.CreateComparer(sorting, caseSensitive, GetSortingDescriptors(GetObjectClassInfo())));
+						Sort(objects, GetObjectClassInfo());
 					} catch {
 						sorting = previous;
 						throw;
@@ -161,11 +161,11 @@ namespace DevExpress.Xpo {
 				InvokeListChanged(ListChangedType.Reset, -1);
 			}
 		}
-		PropertyDescriptorCollection GetSortingDescriptors(XPClassInfo classInfo) {
-			PropertyDescriptorCollection result = new PropertyDescriptorCollection(null);
+		void Sort(ArrayList objects, XPClassInfo classInfo) {
+			PropertyDescriptorCollection descriptors = new PropertyDescriptorCollection(null);
 			foreach(SortProperty sp in Sorting)
-				result.Add(new MemberPathDescriptor(classInfo, sp.PropertyName));
-			return result;
+				descriptors.Add(new MemberPathDescriptor(classInfo, sp.PropertyName));
+			objects.Sort(XPCollectionCompare.CreateComparer(Sorting, caseSensitive, descriptors));
 		}
 		#endregion
 		#region Binding
