@@ -17,9 +17,6 @@ namespace DevExpress.Data.Filtering.Helpers {
 				return typeof(object);
 			return (Type)criteria.Accept(this);
 		}
-		static bool IsNumeric(TypeCode code) {
-			return code >= TypeCode.SByte && code <= TypeCode.Decimal;
-		}
 		public object Visit(BetweenOperator theOperator) {
 			return typeof(bool);
 		}
@@ -33,7 +30,7 @@ namespace DevExpress.Data.Filtering.Helpers {
 					Type left = Process(theOperator.LeftOperand);
 					TypeCode leftCode = Type.GetTypeCode(left);
 					TypeCode rightCode = Type.GetTypeCode(Process(theOperator.RightOperand));
-					if(!IsNumeric(leftCode) || !IsNumeric(rightCode))
+					if(!ExpressionEvaluator.IsNumeric(leftCode) || !ExpressionEvaluator.IsNumeric(rightCode))
 						return left;
 					TypeCode common = ExpressionEvaluator.GetCommonType(leftCode, rightCode);
 					return common == leftCode ? left : Type.GetType("System." + common.ToString());

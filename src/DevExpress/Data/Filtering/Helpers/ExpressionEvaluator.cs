@@ -66,7 +66,9 @@ namespace DevExpress.Data.Filtering.Helpers {
 		}
 		#region comparison and arithmetic
 		static bool IsNumeric(object value) {
-			TypeCode code = Convert.GetTypeCode(value);
+			return IsNumeric(Convert.GetTypeCode(value));
+		}
+		internal static bool IsNumeric(TypeCode code) {
 			return code >= TypeCode.SByte && code <= TypeCode.Decimal;
 		}
 		static bool IsSigned(TypeCode code) {
