@@ -2,7 +2,7 @@
  * The shape of a table as the metadata describes it: its columns, primary key and foreign keys.
  */
 using System;
-using System.Collections.Generic;
+using System.Collections;
 using System.Collections.Specialized;
 
 namespace DevExpress.Xpo.DB {
@@ -35,9 +35,9 @@ namespace DevExpress.Xpo.DB {
 	}
 	public class DBTable {
 		public string Name;
-		public readonly List<DBColumn> Columns = new List<DBColumn>();
+		public readonly ArrayList Columns = new ArrayList();
 		public DBPrimaryKey PrimaryKey;
-		public readonly List<DBForeignKey> ForeignKeys = new List<DBForeignKey>();
+		public readonly ArrayList ForeignKeys = new ArrayList();
 		public DBTable(string name) {
 			this.Name = name;
 		}

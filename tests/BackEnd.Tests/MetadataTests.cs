@@ -67,7 +67,7 @@ namespace BackEnd.Tests {
 			Assert.Equal(new string[] { "Oid" }, new ArrayList(table.PrimaryKey.Columns).ToArray(typeof(string)));
 			Assert.True(table.GetColumn("Oid").IsIdentity);
 			Assert.Equal(typeof(int), table.GetColumn("Customer").ColumnType);
-			Assert.Equal(customer.TableName, table.ForeignKeys[0].PrimaryKeyTable);
+			Assert.Equal(customer.TableName, ((DBForeignKey)table.ForeignKeys[0]).PrimaryKeyTable);
 			XPClassInfo gadget = dictionary.GetClassInfo(typeof(NoSessionCtor));
 			Assert.Equal("Gadgets", gadget.TableName);
 			Assert.Equal("Title", gadget.GetMember("Name").MappingField);
