@@ -82,7 +82,7 @@ namespace DevExpress.Xpo {
 		public XPDataObject(Session session, XPClassInfo classInfo) : base(session, classInfo) {
 		}
 		[Key(true)]
-		public int Oid { get { return (int)(values["Oid"] ?? 0); } set { values["Oid"] = value; } }
+		public int Oid { get { return values["Oid"] == null ? 0 : (int)values["Oid"]; } set { values["Oid"] = value; } }
 		public object GetCustomPropertyValue(XPMemberInfo property) {
 			return values[property.Name];
 		}
