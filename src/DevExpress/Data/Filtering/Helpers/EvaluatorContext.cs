@@ -28,8 +28,10 @@ namespace DevExpress.Data.Filtering.Helpers {
 			this.collection = collection;
 		}
 		public IEnumerator GetEnumerator() {
+			ArrayList contexts = new ArrayList();
 			foreach(object item in collection)
-				yield return new EvaluatorContext(descriptor, item);
+				contexts.Add(new EvaluatorContext(descriptor, item));
+			return contexts.GetEnumerator();
 		}
 	}
 }
