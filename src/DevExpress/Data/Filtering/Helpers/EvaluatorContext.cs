@@ -19,9 +19,6 @@ namespace DevExpress.Data.Filtering.Helpers {
 			this.Descriptor = descriptor;
 			this.Source = source;
 		}
-		public object GetPropertyValue(string propertyPath) {
-			return Descriptor.GetPropertyValue(Source, propertyPath);
-		}
 	}
 	public class CollectionContexts : IEnumerable {
 		EvaluatorContextDescriptor descriptor;
@@ -31,8 +28,10 @@ namespace DevExpress.Data.Filtering.Helpers {
 			this.collection = collection;
 		}
 		public IEnumerator GetEnumerator() {
+			ArrayList contexts = new ArrayList();
 			foreach(object item in collection)
-				yield return new EvaluatorContext(descriptor, item);
+				contexts.Add(new EvaluatorContext(descriptor, item));
+			return contexts.GetEnumerator();
 		}
 	}
 }

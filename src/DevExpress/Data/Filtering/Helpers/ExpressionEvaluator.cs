@@ -10,10 +10,9 @@ using System;
 using System.Collections;
 using System.Globalization;
 using System.Numerics;
-using DevExpress.Xpo.DB;
 
 namespace DevExpress.Data.Filtering.Helpers {
-	public class ExpressionEvaluator : IClientCriteriaVisitor, IQueryCriteriaVisitor {
+	public class ExpressionEvaluator : IClientCriteriaVisitor {
 		const string UpStep = "^.";
 		EvaluatorContextDescriptor descriptor;
 		CriteriaOperator criteria;
@@ -67,7 +66,9 @@ namespace DevExpress.Data.Filtering.Helpers {
 		}
 		#region comparison and arithmetic
 		static bool IsNumeric(object value) {
-			TypeCode code = Convert.GetTypeCode(value);
+			return IsNumeric(Convert.GetTypeCode(value));
+		}
+		internal static bool IsNumeric(TypeCode code) {
 			return code >= TypeCode.SByte && code <= TypeCode.Decimal;
 		}
 		static bool IsSigned(TypeCode code) {
@@ -327,14 +328,6 @@ namespace DevExpress.Data.Filtering.Helpers {
 			} finally {
 				contexts = outerContexts;
 			}
-		}
-		#endregion
-		#region IQueryCriteriaVisitor Members
-		object IQueryCriteriaVisitor.Visit(QueryOperand theOperand) {
-			throw new InvalidOperationException("A query operand cannot be evaluated; turn it into a property path first.");
-		}
-		object IQueryCriteriaVisitor.Visit(QuerySubQueryContainer theOperand) {
-			throw new InvalidOperationException("A sub-query cannot be evaluated; turn it into an aggregate operand first.");
 		}
 		#endregion
 	}
