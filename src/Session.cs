@@ -180,7 +180,7 @@ namespace DevExpress.Xpo {
 			Processing.Process(this, ref processingSave, theObject);
 		}
 		/// <summary>
-		/// An object of a class with deferred deletion is marked in its GCRecord field and saved;
+		/// An object of a class with deferred deletion leaves its many-to-many collections and is marked in its GCRecord field and saved;
 		/// any other is deleted with its row. References to it are cleared either way.
 		/// </summary>
 		public void Delete(object theObject) {
@@ -191,6 +191,8 @@ namespace DevExpress.Xpo {
 			if(ci.IsGCRecordObject) {
 				ci.GetMember(GCRecordField.StaticName).SetValue(theObject, Environment.TickCount & int.MaxValue | 1);
 				deferredDeleted.Add(theObject);
+				foreach(XPMemberInfo mi in ci.CollectionProperties)
+					ProcessingDelete.RemoveManyToManyElements((XPBaseCollection)mi.GetValue(theObject));
 				Save(theObject);
 			} else
 				Processing.Process(this, ref processingDelete, theObject);

@@ -201,15 +201,8 @@ namespace DevExpress.Xpo {
 		}
 		PropertyDescriptorCollection ITypedList.GetItemProperties(PropertyDescriptor[] listAccessors) {
 			PropertyDescriptorCollection result = new PropertyDescriptorCollection(null);
-			XPClassInfo classInfo = GetObjectClassInfo();
-			string names = DisplayableProperties;
-			if(listAccessors != null) {
-				foreach(PropertyDescriptor accessor in listAccessors) {
-					MemberInfoCollection path = new MemberInfoCollection(classInfo, accessor.Name, true);
-					classInfo = path[path.Count - 1].CollectionElementType;
-					names = GetDisplayableProperties(classInfo);
-				}
-			}
+			XPClassInfo classInfo = GetListClassInfo(listAccessors);
+			string names = listAccessors != null && listAccessors.Length > 0 ? GetDisplayableProperties(classInfo) : DisplayableProperties;
 			foreach(string name in names.Split(';')) {
 				if(name.Length > 0)
 					result.Add(new MemberPathDescriptor(classInfo, name));
@@ -217,7 +210,18 @@ namespace DevExpress.Xpo {
 			return result;
 		}
 		string ITypedList.GetListName(PropertyDescriptor[] listAccessors) {
-			return GetObjectClassInfo().FullName;
+			return GetListClassInfo(listAccessors).FullName;
+		}
+		// The element class of the collection that the last list accessor leads to.
+		XPClassInfo GetListClassInfo(PropertyDescriptor[] listAccessors) {
+			XPClassInfo classInfo = GetObjectClassInfo();
+			if(listAccessors != null) {
+				foreach(PropertyDescriptor accessor in listAccessors) {
+					MemberInfoCollection path = new MemberInfoCollection(classInfo, accessor.Name, true);
+					classInfo = path[path.Count - 1].CollectionElementType;
+				}
+			}
+			return classInfo;
 		}
 		bool IBindingList.AllowEdit { get { return true; } }
 		bool IBindingList.AllowNew { get { return (BindingBehavior & CollectionBindingBehavior.AllowNew) != 0; } }

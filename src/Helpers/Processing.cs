@@ -382,11 +382,16 @@ namespace DevExpress.Xpo.Helpers {
 		protected override void ProcessObjectsMember(object theObject, XPMemberInfo m) { 
 		}
 		protected override void ProcessCollectionsMember(XPBaseCollection collection) {
+			if(RemoveManyToManyElements(collection))
+				collection.Helper.Save();
+		}
+		// Empties a many-to-many collection, so that its helper deletes the link objects when it saves.
+		internal static bool RemoveManyToManyElements(XPBaseCollection collection) {
 			if(!(collection.Helper is XPRefCollectionHelperManyToMany))
-				return;
+				return false;
 			foreach(object theObject in new ArrayList(collection))
 				collection.BaseRemove(theObject);
-			collection.Helper.Save();
+			return true;
 		}
 		protected override ArrayList ProcessCollectedObjects() {
 			ArrayList forDelete = new ArrayList();

@@ -88,6 +88,17 @@ namespace BackEnd.Tests {
 			second.Delete();
 			Assert.Empty(author.Books);
 			Assert.Empty(((Author)new Session(layer).GetObjectByKey(session.GetClassInfo<Author>(), author.Oid)).Books);
+
+			Reader reader = new Reader(session);
+			Article knots = new Article(session);
+			Article fire = new Article(session);
+			reader.Articles.Add(knots);
+			reader.Articles.Add(fire);
+			reader.Save();
+			knots.Delete();
+			Assert.Same(fire, reader.Articles[0]);
+			Assert.Single(reader.Articles);
+			Assert.Equal(fire.Oid, ((Article)Assert.Single(((Reader)new Session(layer).GetObjectByKey(session.GetClassInfo<Reader>(), reader.Oid)).Articles)).Oid);
 		}
 		[Fact]
 		public void Job09_InTransactionCollectionSeesPendingSavesAndNotPendingDeletes() {
@@ -137,6 +148,7 @@ namespace BackEnd.Tests {
 			PropertyDescriptorCollection orderProperties = typed.GetItemProperties(new PropertyDescriptor[] { typed.GetItemProperties(null)["Orders"] });
 			Assert.Equal(typeof(decimal), orderProperties["Total"].PropertyType);
 			Assert.Null(orderProperties["Name"]);
+			Assert.Equal(typeof(Order).FullName, typed.GetListName(new PropertyDescriptor[] { typed.GetItemProperties(null)["Orders"] }));
 			Assert.True(binding.AllowNew && binding.AllowRemove);
 			customers.BindingBehavior = CollectionBindingBehavior.AllowNew;
 			Assert.True(binding.AllowNew);

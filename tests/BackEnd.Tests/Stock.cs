@@ -60,6 +60,28 @@ namespace BackEnd.Tests.Shop {
 		[Key(true)] public int Oid { get; set; }
 		public string Title { get; set; }
 		public Article Previous { get; set; }
+		XPCollection<Reader> readers;
+		[Association("Articles-Readers")]
+		public XPCollection<Reader> Readers {
+			get {
+				if(readers == null)
+					readers = new XPCollection<Reader>(Session, this, ClassInfo.GetMember("Readers"));
+				return readers;
+			}
+		}
+	}
+	public class Reader : XPBaseObject {
+		public Reader(Session session) : base(session) { }
+		[Key(true)] public int Oid { get; set; }
+		XPCollection<Article> articles;
+		[Association("Articles-Readers")]
+		public XPCollection<Article> Articles {
+			get {
+				if(articles == null)
+					articles = new XPCollection<Article>(Session, this, ClassInfo.GetMember("Articles"));
+				return articles;
+			}
+		}
 	}
 	public class Feature : Article {
 		public Feature(Session session) : base(session) { }
