@@ -58,7 +58,7 @@ namespace DevExpress.Xpo {
 		public SortingCollection(ITypedList owner) : this(owner, new SortProperty[] { }) { }
 		public SortingCollection(ITypedList owner, params SortProperty[] sortProperties) {
 			this.owner = owner;
-			InnerList.AddRange(sortProperties);
+			AddRange(sortProperties);
 		}
 		public void Add(SortProperty sortProperty) {
 			sortProperty.owner = owner;

@@ -154,7 +154,7 @@ namespace DevExpress.Xpo.Exceptions {
 		string typeName;
 		string assemblyName;
 		public string TypeName { get { return typeName; } }
-		string AssemblyName { get { return assemblyName; } }
+		public string AssemblyName { get { return assemblyName; } }
 	}
 	[Serializable]
 	public class XMLDictionaryException : Exception {

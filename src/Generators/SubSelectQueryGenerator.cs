@@ -32,7 +32,7 @@ namespace DevExpress.Xpo.Generators {
                 // added.
                 if (field is PropertyAlias) {
                     PropertyAlias pa = (PropertyAlias)field;
-                    Root.Operands.Add(new QueryOperand(Root.GetColumn(pa.MappingField), pa.Node.Alias));
+                    Root.Operands.Add(new QueryOperand(pa.Node.GetColumn(pa.MappingField), pa.Node.Alias));
                 } else {
                     Root.Operands.Add((CriteriaOperator)field);
                 }
@@ -61,8 +61,7 @@ namespace DevExpress.Xpo.Generators {
                 }
                 return parent.GetPropertyNode(propertyPath, type);
             } else {
-                // Local paths always use inner joins, whatever join type is requested.
-                return base.GetPropertyNode(propertyPath, JoinType.Inner);
+                return base.GetPropertyNode(propertyPath, type);
             }
         }
         public SubSelectQueryGenerator(BaseQueryGenerator parent, string propertyName, XPClassInfo objectInfo, CriteriaOperator aggregateProperty, Data.Filtering.Aggregate aggregate, CollectionCriteriaPatcher collectionCriteriaPatcher) : base(objectInfo, collectionCriteriaPatcher) {

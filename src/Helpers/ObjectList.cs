@@ -36,9 +36,9 @@ namespace DevExpress.Xpo.Helpers {
 			return (int)idx;
 		}
 		private int GetIndexOfByList(object value) {
-			int result = List.IndexOf(value);
-			if(result < 0) return result;
-			if(object.ReferenceEquals(List[result], value)) return result;
+			for(int q = 0; q < List.Count; q++) {
+				if(object.ReferenceEquals(List[q], value)) return q;
+			}
 			return -1;
 		}
 		public int IndexOf(object value) {
@@ -67,7 +67,8 @@ namespace DevExpress.Xpo.Helpers {
 		public bool IsReadOnly { get { return false; } }
 		public void Remove(object value) {
 			int index = IndexOf(value);
-			RemoveAt(index);
+			if(index >= 0)
+				RemoveAt(index);
 		}
 		public void RemoveAt(int index) {
 			object value = this[index];

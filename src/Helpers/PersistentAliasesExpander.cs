@@ -224,11 +224,13 @@ namespace DevExpress.Xpo.Helpers {
                 ExpandedCriteriaHolder curOp = Process(op);
                 if(curOp.RequiresPostProcessing) {
                     // Outside a NOT, the IN list acts as an OR of equalities, so any operand that
-                    // is not fully expanded makes the whole operator unknown.
+                    // is not fully expanded makes the whole operator unknown; inside one it is left
+                    // out, which only widens the match.
                     if(eleminatable == GroupOperatorType.Or) {
                         return ExpandedCriteriaHolder.Unknown;
                     } else {
                         requiresPostProcessing = true;
+                        continue;
                     }
                 }
                 result.Operands.Add(curOp.ExpandedCriteria);

@@ -118,10 +118,11 @@ namespace DevExpress.Xpo.Helpers {
 				if (operandResult.RequiresPostProcessing)
 				{
 					// Under Or polarity any flagged item makes the whole In Unknown. Otherwise the
-					// item's criteria are still added and the result is flagged.
+					// item is dropped and the result is flagged.
 					if(eleminatable == GroupOperatorType.Or)
 						return ExpandedCriteriaHolder.Unknown;
 					requiresPostProcessing = true;
+					continue;
 				}
 				result.Operands.Add(operandResult.ExpandedCriteria);
 			}

@@ -57,6 +57,7 @@ namespace DevExpress.Xpo.Helpers {
 		public void Clear() {
 			savedInTransaction.Clear();
 			newObjects.Clear();
+			deletedObjects.Clear();
 			collections.Clear();
 			loadedObjects.Clear();
 		}

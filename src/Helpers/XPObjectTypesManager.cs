@@ -17,13 +17,15 @@ namespace DevExpress.Xpo.Helpers {
 			managedSession = session;
 		}
 		private Hashtable GetAllTypes() {
-			if(loadedTypes != null) {
+			if(loadedTypesId != null) {
 				return loadedTypes;
 			}
 			lock(this) {
 				if(loadedTypes == null) {
+					// The load comes back here on this thread and reads the table as it fills; other
+					// threads wait at the lock until the id table is set.
 					loadedTypes = new Hashtable();
-					loadedTypesId = new Hashtable();
+					Hashtable typesId = new Hashtable();
 					XPClassInfo typeInfo = managedSession.GetClassInfo(typeof(XPObjectType));
 					XPObjectType type = new XPObjectType(managedSession, typeInfo.AssemblyName, typeInfo.FullName);
 					loadedTypes[type.TypeClassInfo.TypeKey] = type;
@@ -31,9 +33,10 @@ namespace DevExpress.Xpo.Helpers {
 					foreach(XPObjectType t in loadedObjectTypes) {
 						if(t.IsValidType) {
 							loadedTypes[t.TypeClassInfo.TypeKey] = t;
-							loadedTypesId[t.Oid]= t;
+							typesId[t.Oid]= t;
 						}
 					}
+					loadedTypesId = typesId;
 				}
 				return loadedTypes;
 			}
@@ -76,7 +79,7 @@ namespace DevExpress.Xpo.Helpers {
 						}
 						managedSession.Cache.loadedObjects.Add(type, type.Oid);
 					}
-					loadedTypes.Add(key, type);
+					loadedTypes[key] = type;
 				}
 			}
 			return type;

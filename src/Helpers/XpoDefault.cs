@@ -128,6 +128,7 @@ namespace DevExpress.Xpo.Helpers {
 				rec = ObjectRecord.GetObjectRecord(theObject);
 				rec.SetId(id);
 				objects[id] = rec;
+				ObjectRecord.AddChangeHandler(rec, objectChangeHadler);
 			}
 		}
 		/// <summary>

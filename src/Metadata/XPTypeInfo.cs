@@ -50,7 +50,7 @@ namespace DevExpress.Xpo.Metadata{
 			}
 		}
 		public Attribute GetAttributeInfo(Type attributeType) {
-			Attribute result = typedAttributes[attributeType] as Attribute;
+			Attribute result = FindAttributeInfo(attributeType);
 			if(result == null)
 				throw new RequiredAttributeMissingException(ToString(), attributeType.Name);
 			return result;

@@ -113,6 +113,12 @@ namespace BackEnd.Tests {
 			inTransaction.Sorting = new SortingCollection(null, new SortProperty("Name", SortingDirection.Ascending));
 			Assert.Equal("Ann,Eve", Names(inTransaction));
 			Assert.Equal("Ann,Bob", Names(new XPCollection<Customer>(PersistentCriteriaEvaluationBehavior.BeforeTransaction, uow, romans)));
+			Order annOrder = new Order(session);
+			annOrder.Customer = (Customer)session.FindObject(typeof(Customer), new BinaryOperator("Name", "Ann"));
+			annOrder.Save();
+			new Order(session) { Total = 2 }.Save();
+			// A path through a class with pending saves in a negated In list is left to the in-memory check.
+			Assert.Equal(2, Assert.Single(new XPCollection<Order>(PersistentCriteriaEvaluationBehavior.InTransaction, uow, CriteriaOperator.Parse("Not ('Ann' In ('Bob', [Customer.Name]))"))).Total);
 		}
 		[Fact]
 		public void Job12_FilteredCopyHoldsTheMatchingObjectsOfTheOriginal() {

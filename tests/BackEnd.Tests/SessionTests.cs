@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.ComponentModel.Design;
 using System.Data;
 using System.Drawing;
+using System.Runtime.CompilerServices;
 using System.Xml;
 using BackEnd.Tests.Shop;
 using DevExpress.Data.Filtering;
@@ -59,6 +60,19 @@ namespace BackEnd.Tests {
 			Assert.False(XPDelayedProperty.GetDelayedPropertyContainer(loaded, manual).IsLoaded);
 			Assert.Equal("Plug it in", loaded.Manual);
 			Assert.Same(loaded, second.GetObjectByKey(second.GetClassInfo<Product>(), product.Oid));
+			// An object loaded again after its first copy was collected is told of in its changes too.
+			object oid = SaveAndForget(second);
+			GC.Collect();
+			GC.WaitForPendingFinalizers();
+			Order reloaded = (Order)second.GetObjectByKey(second.GetClassInfo<Order>(), oid);
+			reloaded.Customer = loaded.Supplier;
+			Assert.True(second.Cache.loadedObjects.objectChanges.Contains(reloaded));
+		}
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		static object SaveAndForget(Session session) {
+			Order order = new Order(session);
+			order.Save();
+			return order.Oid;
 		}
 		[Fact]
 		public void Job04_ObjectsAreFoundByCriteriaOverReferencePathsAliasesSortingAndTop() {
@@ -78,6 +92,8 @@ namespace BackEnd.Tests {
 			Assert.Equal("Bob", ((Customer)second.FindObject(typeof(Customer), CriteriaOperator.Parse("Title = 'Bob of Oslo'"))).Name);
 			Assert.Null(second.FindObject(typeof(Customer), CriteriaOperator.Parse("Name = 'Dan'")));
 			Assert.Equal(new ArrayList { "Bob", "Cid" }, Names(second.GetObjects(second.GetClassInfo<Customer>(), CriteriaOperator.Parse("[Orders][Total >= 1].Exists()"), new SortProperty[] { new SortProperty("Name", SortingDirection.Ascending) }, 0)));
+			// A non-persistent member in a negated In list is left to the check on the loaded objects.
+			Assert.Equal(new ArrayList { "Bob", "Cid" }, Names(second.GetObjects(second.GetClassInfo<Customer>(), CriteriaOperator.Parse("Not ([Name] In ('Ann', [Nick]))"), new SortProperty[] { new SortProperty("Name", SortingDirection.Ascending) }, 0)));
 		}
 		[Fact]
 		public void Job05_DeletedObjectIsGoneAndReferencesToItAreCleared() {
@@ -156,6 +172,14 @@ namespace BackEnd.Tests {
 			Assert.False(first.InTransaction);
 			Session third = new Session(layer);
 			Assert.Equal(5, ((Account)third.GetObjectByKey(third.GetClassInfo<Account>(), account.Oid)).Balance);
+			Account other = new Account(first);
+			other.Save();
+			first.BeginTransaction();
+			other.Delete();
+			account.Save();
+			Assert.Throws<LockingException>(() => first.CommitTransaction());
+			first.Dispose();
+			Assert.Empty(first.Cache.deletedObjects);
 		}
 		[Fact]
 		public void Job15_ConvertedMembersRoundTripAndValuesComparedWithThemAreConverted() {

@@ -13,6 +13,8 @@ namespace BackEnd.Tests.Shop {
 		public Rating Rating { get; set; }
 		[PersistentAlias("Name + ' of ' + City")]
 		public string Title { get { return Name + " of " + City; } }
+		[NonPersistent]
+		public string Nick { get; set; }
 		XPCollection<Order> orders;
 		[Association("Customer-Orders")]
 		public XPCollection<Order> Orders {
