@@ -103,7 +103,7 @@ namespace BackEnd.Tests {
 		[Fact]
 		public void Job09_InTransactionCollectionSeesPendingSavesAndNotPendingDeletes() {
 			Session session = new Session(layer);
-			NewCustomer(session, "Ann", "Rome");
+			Customer ann = NewCustomer(session, "Ann", "Rome");
 			Customer bob = NewCustomer(session, "Bob", "Rome");
 			UnitOfWork uow = new UnitOfWork(layer);
 			NewCustomer(uow, "Eve", "Rome");
@@ -114,7 +114,7 @@ namespace BackEnd.Tests {
 			Assert.Equal("Ann,Eve", Names(inTransaction));
 			Assert.Equal("Ann,Bob", Names(new XPCollection<Customer>(PersistentCriteriaEvaluationBehavior.BeforeTransaction, uow, romans)));
 			Order annOrder = new Order(session);
-			annOrder.Customer = (Customer)session.FindObject(typeof(Customer), new BinaryOperator("Name", "Ann"));
+			annOrder.Customer = ann;
 			annOrder.Save();
 			new Order(session) { Total = 2 }.Save();
 			// A path through a class with pending saves in a negated In list is left to the in-memory check.
