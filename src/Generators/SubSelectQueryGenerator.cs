@@ -55,9 +55,9 @@ namespace DevExpress.Xpo.Generators {
                     prefixPosition = 0;
                 }
                 propertyPath = propertyPath.Remove(prefixPosition, (prefixDeepness * 2) + 2);
-                int propertyNameWindow = propertyName.LastIndexOf('.');
-                if (propertyNameWindow > 0) {
-                    propertyPath = propertyPath.Insert(prefixPosition, propertyName.Substring(0, propertyNameWindow + 1));
+                int lastDotIndex = propertyName.LastIndexOf('.');
+                if (lastDotIndex > 0) {
+                    propertyPath = propertyPath.Insert(prefixPosition, propertyName.Substring(0, lastDotIndex + 1));
                 }
                 return parent.GetPropertyNode(propertyPath, type);
             } else {

@@ -298,16 +298,16 @@ namespace DevExpress.Xpo.Metadata {
 		public void ProcessAssociationRefChange(object referenceMemberOwner, object oldValue, object newValue) {
 			if (ReferenceEquals(oldValue, newValue))
 				return;
-			XPMemberInfo oldCollectionMember = GetAssociatedCollectionProperty();
-			if (oldCollectionMember == null)
+			XPMemberInfo collectionMember = GetAssociatedCollectionProperty();
+			if (collectionMember == null)
 				return;
 			if (oldValue != null) {
-				XPBaseCollection oldCollection = (XPBaseCollection)oldCollectionMember.GetValue(oldValue);
+				XPBaseCollection oldCollection = (XPBaseCollection)collectionMember.GetValue(oldValue);
 				oldCollection.BaseRemove(referenceMemberOwner);
 			}
 			if (newValue != null) {
-				XPBaseCollection oldCollection = (XPBaseCollection)oldCollectionMember.GetValue(newValue);
-				oldCollection.BaseAdd(referenceMemberOwner);
+				XPBaseCollection newCollection = (XPBaseCollection)collectionMember.GetValue(newValue);
+				newCollection.BaseAdd(referenceMemberOwner);
 			}
 		}
 		public string AssociationName {
