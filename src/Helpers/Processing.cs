@@ -117,7 +117,7 @@ namespace DevExpress.Xpo.Helpers {
 				}
 			}
 			while(pending.Count > 0) {
-				bool allChanged = true;// The situation that we can't change anything indicate a cycle
+				bool nothingChanged = true;// The situation that we can't change anything indicate a cycle
 				for(int i = pending.Count - 1; i >= 0; i--) {
 					Entry ent = (Entry)pending[i];
 					ArrayList refs = ent.Refs;
@@ -131,12 +131,12 @@ namespace DevExpress.Xpo.Helpers {
 					if(!hasRefsUnprocessed) {
 						processedObjectsList.Add(ent.Obj);
 						addedObjects.Add(ent.Obj, null);
-						allChanged = false;
+						nothingChanged = false;
 						pending.RemoveAt(i);
 					}
 				}
 				
-				if(allChanged) {// break the cycle by taking the first pending object
+				if(nothingChanged) {// break the cycle by taking the first pending object
 					Entry ent = (Entry)pending[0];
 					processedObjectsList.Add(ent.Obj);
 					addedObjects.Add(ent.Obj, null);
@@ -323,10 +323,10 @@ namespace DevExpress.Xpo.Helpers {
 			XPMemberInfo lockProperty = this.Session.GetClassInfo(theObject).OptimisticLockField;
 			MemberInfoCollection toSave = GetProperties(this.Session, theObject, GetPropertiesActionClass.Update);
 			if(lockProperty != null) {
-				int newVersion = this.Session.IncrementObjectVersion(theObject); // Increment before the precondition will be generated
-				versions.Add(new Version(theObject, newVersion));
+				int oldVersion = this.Session.IncrementObjectVersion(theObject); // Increment before the precondition will be generated
+				versions.Add(new Version(theObject, oldVersion));
 				if(this.Session.LockingOption == LockingOption.Optimistic) {
-					CriteriaOperator condition = CriteriaOperator.Or(new BinaryOperator(lockProperty.Name, newVersion), new NullOperator(lockProperty.Name));
+					CriteriaOperator condition = CriteriaOperator.Or(new BinaryOperator(lockProperty.Name, oldVersion), new NullOperator(lockProperty.Name));
 					updateList.AddRange(UpdateQueryGenerator.GenerateUpdate(this.Session.Dictionary, insertKeys, theObject, toSave, null, condition));
 				} else {
 					updateList.AddRange(UpdateQueryGenerator.GenerateUpdate(this.Session.Dictionary, insertKeys, theObject, toSave));
@@ -343,16 +343,16 @@ namespace DevExpress.Xpo.Helpers {
 			
 			this.Session.UpdateSchema((XPClassInfo[])classesToUpdateSchemaFor.ToArray(typeof(XPClassInfo)));
 			ArrayList updateList = new ArrayList();
-			ArrayList newObjects = new ArrayList();
+			ArrayList insertUpdates = new ArrayList();
 			ArrayList existingObjects = new ArrayList();
 			foreach(object theObject in processedObjectsList) {
 				if(this.Session.IsNewObject(theObject)) {
-					InternalInsertObject(updateList, newObjects, theObject);
+					InternalInsertObject(updateList, insertUpdates, theObject);
 				} else {
 					existingObjects.Add(theObject);
 				}
 			}
-			foreach(InsertUpdate iu in newObjects)
+			foreach(InsertUpdate iu in insertUpdates)
 				updateList.AddRange(UpdateQueryGenerator.GenerateUpdate(this.Session.Dictionary, insertKeys, iu.TheObject, iu.Updateble));
 			foreach(object theObject in existingObjects) {
 				InternalUpdateObject(updateList, theObject);
@@ -403,8 +403,7 @@ namespace DevExpress.Xpo.Helpers {
 					forDelete.Add(l);
 				}
 			}
-			ArrayList deleteList = DeleteQueryGenerator.GenerateDelete(this.Session.Dictionary, forDelete);
-			return deleteList;
+			return DeleteQueryGenerator.GenerateDelete(this.Session.Dictionary, forDelete);
 		}		 
 	}
 }
