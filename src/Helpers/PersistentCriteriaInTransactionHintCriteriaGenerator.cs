@@ -169,14 +169,14 @@ namespace DevExpress.Xpo.Helpers {
 			if (leftExpanded.RequiresPostProcessing) return ExpandedCriteriaHolder.Unknown;
 			ExpandedCriteriaHolder rightExpanded = Process(theOperator.RightOperand);
 			if (rightExpanded.RequiresPostProcessing) return ExpandedCriteriaHolder.Unknown;
-			CriteriaOperator result = new BinaryOperator(leftExpanded.ExpandedCriteria, rightExpanded.ExpandedCriteria, theOperator.OperatorType);
+			BinaryOperator result = new BinaryOperator(leftExpanded.ExpandedCriteria, rightExpanded.ExpandedCriteria, theOperator.OperatorType);
 			// Process returns a holder with null criteria for a missing operand, so a
 			// BinaryOperator with a null side fails here rather than producing a half-built
 			// expression.
-			if (ReferenceEquals(((BinaryOperator)result).LeftOperand, null)) {
+			if (ReferenceEquals(result.LeftOperand, null)) {
 				throw new ArgumentNullException("result.LeftOperand", Res.GetString("Generator_OneOfBinaryOperatorsOperandsIsNull"));
 			}
-			if (ReferenceEquals(((BinaryOperator)result).RightOperand, null)) {
+			if (ReferenceEquals(result.RightOperand, null)) {
 				throw new ArgumentNullException("result.RightOperand", Res.GetString("Generator_OneOfBinaryOperatorsOperandsIsNull"));
 			}
 			return new ExpandedCriteriaHolder(result, false);

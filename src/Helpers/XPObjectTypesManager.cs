@@ -29,7 +29,7 @@ namespace DevExpress.Xpo.Helpers {
 					XPClassInfo typeInfo = managedSession.GetClassInfo(typeof(XPObjectType));
 					XPObjectType type = new XPObjectType(managedSession, typeInfo.AssemblyName, typeInfo.FullName);
 					loadedTypes[type.TypeClassInfo.TypeKey] = type;
-					ICollection loadedObjectTypes = managedSession.GetObjects(typeInfo, null,(SortProperty[])null,0,null,false);
+					ICollection loadedObjectTypes = managedSession.GetObjects(typeInfo, null,null,0,null,false);
 					foreach(XPObjectType t in loadedObjectTypes) {
 						if(t.IsValidType) {
 							loadedTypes[t.TypeClassInfo.TypeKey] = t;

@@ -387,8 +387,7 @@ namespace DevExpress.Xpo.Metadata {
 		}
 
 		public virtual object CreateObject(Session session) {
-			XPClassInfo lockObject = this;
-			lock(lockObject) {
+			lock(this) {
 				creation = true;
 				try {
 					return CreateObjectInstance(session);

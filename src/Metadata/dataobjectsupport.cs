@@ -53,16 +53,14 @@ namespace DevExpress.Xpo.Metadata {
 		private static XPClassInfo ExtractReferenceType(XPClassInfo ownerInfo, XmlNode node) {
 			XmlAttribute attr = node.Attributes["type"];
 			if(attr == null) return null;
-			XPClassInfo refType = ownerInfo.Dictionary.QueryClassInfo(XPDataObjectClassInfo.DataObjectsAssembly, attr.Value);
-			return refType;
+			return ownerInfo.Dictionary.QueryClassInfo(XPDataObjectClassInfo.DataObjectsAssembly, attr.Value);
 		}
 		private static Type ExtractPropertyType(XPClassInfo ownerInfo, XmlNode node) {
 			XPClassInfo refType = ExtractReferenceType(ownerInfo, node);
 			if(refType != null) return refType.ClassType;
 			XmlAttribute attr = node.Attributes["type"];
 			if(attr == null) return null;
-			Type type = Type.GetType(attr.Value);
-			return type;
+			return Type.GetType(attr.Value);
 		}
 		public XPDataObjectMemberInfo(XPClassInfo owner, XmlNode node) : this(owner, ExtractPropertyName(node), ExtractPropertyType(owner, node), ExtractReferenceType(owner, node)) {}
 	}

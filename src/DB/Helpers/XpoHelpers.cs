@@ -86,7 +86,7 @@ namespace DevExpress.Xpo.DB.Helpers {
 			// Only the aggregate property is searched; the node is recorded but not entered.
 			Process(theOperand.AggregateProperty);
 			if(theOperand.Node != null)
-				result.Add((JoinNode)theOperand.Node);
+				result.Add(theOperand.Node);
 			return null;
 		}
 		#endregion
