@@ -1,7 +1,7 @@
 /*
  * Defines the exception types the persistence layer throws for metadata, session, cache and
- * connection errors. Each one builds its message from a resource key and arguments through
- * Res.GetString, and keeps the names it reports in private fields behind read-only properties.
+ * connection errors. Most build their message from a resource key and arguments through
+ * Res.GetString, and keep the names they report in private fields behind read-only properties.
  * Types with such fields write them in GetObjectData and read them back, under the same keys, in
  * the protected deserialization constructor. The base Exception stores the message and inner
  * exception. Types with no extra state only forward to the base.

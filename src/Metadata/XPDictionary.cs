@@ -137,7 +137,8 @@ namespace DevExpress.Xpo.Metadata {
 	/// <summary>
 	/// The member rules shared by the reflection and custom members: a member persists when it is
 	/// not [NonPersistent], a collection or an alias, and its storage type is storable or a
-	/// persistent class; a member without a setter only when it is marked [Persistent].
+	/// persistent class; a member without a setter only when it refers to a persistent class or is
+	/// marked [Persistent].
 	/// </summary>
 	public abstract class XPMemberInfoBase : XPMemberInfo {
 		protected XPMemberInfoBase(XPClassInfo owner, bool isReadOnly) : base(owner, isReadOnly) {
